@@ -329,7 +329,7 @@ namespace MihomoLauncher.Services
                 // The binding fields are cleared on every entry, including ones whose forced id
                 // matched no slot.
                 a.ForcedVpnSlotId = "";
-                a.ForceConnect = false;
+                a.ForceVpn = false;
             }
         }
 

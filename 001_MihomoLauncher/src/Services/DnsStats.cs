@@ -577,7 +577,7 @@ namespace MihomoLauncher.Services
         {
             // Outside the Russian interface, and for empty input, the name comes back unchanged;
             // null becomes "".
-            if (Loc.Current != Loc.Lang.Ru || string.IsNullOrEmpty(company)) return company ?? "";
+            if (Loc.Current != AppLang.Ru || string.IsNullOrEmpty(company)) return company ?? "";
             switch (company)
             {
                 case "Yandex": return "Яндекс"; case "Sber": return "Сбер"; case "Ozon": return "Озон";

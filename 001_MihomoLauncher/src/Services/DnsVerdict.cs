@@ -115,7 +115,7 @@ namespace MihomoLauncher.Services
             {
                 // Only the first direct server is asked. An exception is logged, and the
                 // dictionary is returned with whatever it holds.
-                foreach (var a in await DirectDns.QueryAsync(cfg, direct[0], names).ConfigureAwait(false))
+                foreach (var a in await DirectDns.QueryAsync(cfg, direct[0], names, System.Threading.CancellationToken.None).ConfigureAwait(false))
                     res[a.Name] = a.Ok ? Classify(a.Raw) : new Result { Why = a.Error };
             }
             catch (Exception ex) { Log.Info("DNS-статистика: не спросить " + direct[0] + " — " + ex.Message); }

@@ -320,7 +320,7 @@ namespace MihomoLauncher.Services
             // Stubs and outside exits are never problems, even though they arrive as failures.
             IsProblem = !adblock && !outside
                 && (e.Kind == EngineLogKind.Blocked || e.Kind == EngineLogKind.Failed);
-            Category = adblock ? LogCategory.Adblock
+            Category = adblock ? LogCategory.AdBlock
                 : outside ? LogCategory.Outside
                 : IsProblem ? LogCategory.Problem
                 : LogCategory.Normal;
@@ -533,7 +533,7 @@ namespace MihomoLauncher.Services
                 switch (Category)
                 {
                     case LogCategory.Problem: return Theme.AccentRed;
-                    case LogCategory.Adblock:
+                    case LogCategory.AdBlock:
                     case LogCategory.Outside: return Theme.AccentGrey;
                     default: return Theme.AccentGreen;
                 }

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 namespace MihomoLauncher.Services
 {
     /// <summary>Вид записи журнала ядра: отказ (REJECT), неудачное подключение, обычное соединение, пустой ответ DNS.</summary>
-    public enum EngineLogKind { Rejected, Failed, Routed, Dns }
+    public enum EngineLogKind { Blocked, Failed, Allowed, Dns }
 
     /// <summary>Одно сообщение журнала. Никаких выдуманных слоёв/причин — только то, что знает само ядро.</summary>
     public class EngineLogEntry
@@ -237,7 +237,7 @@ namespace MihomoLauncher.Services
                 return new EngineLogEntry
                 {
                     Kind        = tgt.Equals("REJECT", StringComparison.OrdinalIgnoreCase) || tgt.StartsWith("REJECT", StringComparison.OrdinalIgnoreCase)
-                                  ? EngineLogKind.Rejected : EngineLogKind.Routed,
+                                  ? EngineLogKind.Blocked : EngineLogKind.Allowed,
                     Host        = StripPort(m.Groups["host"].Value),
                     RuleType    = rule,
                     RulePayload = m.Groups["payload"].Value,
@@ -376,7 +376,7 @@ namespace MihomoLauncher.Services
 
         /// <summary>Наше правило, которому принадлежит соединение: по payload правила ядра, по хосту
         /// или по самому длинному совпавшему суффиксу домена.</summary>
-        public static RuleHit? FindOwner(Dictionary<string, RuleHit> index, string? payload, string host)
+        public static RuleHit? FindOwner(Dictionary<string, RuleHit> index, string? payload, string host = null)
         {
             if (index == null || index.Count == 0) return null;
             RuleHit? hit;

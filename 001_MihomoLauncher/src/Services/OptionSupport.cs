@@ -503,6 +503,7 @@ namespace MihomoLauncher.Services
         sealed partial class MovedException : IOException
         {
             public readonly Uri To;
+            public MovedException(string message, Uri to) : base(message) { To = to; }
         }
 
         /// HTTPS GET via a socket bound to the NIC's IP. TLS 1.2 with the usual

@@ -205,7 +205,7 @@ public partial class MainWindow
                 bool works;
                 // Only the pinned slot counts, and only while ForceConnect is on. Any other slot
                 // is probed.
-                if (forcedId == slot.Id && entry.ForceConnect)
+                if (forcedId == slot.Id && entry.ForceVpn)
                 {
                     works = true;
                 }

@@ -10,8 +10,8 @@ using WpfButton = System.Windows.Controls.Button;
 using WpfWindow = System.Windows.Window;
 using MihomoLauncher.Models;
 using MihomoLauncher.Services;
-using DnsMode = MihomoLauncher.Services.DnsService.Mode;
-using DnsOutcome = MihomoLauncher.Services.DnsService.Result;
+using DnsMode = MihomoLauncher.Services.DnsStats.Kind;
+using DnsOutcome = MihomoLauncher.Services.DnsVerdict.Result;
 
 namespace MihomoLauncher.Views
 {

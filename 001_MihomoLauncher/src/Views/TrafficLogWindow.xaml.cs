@@ -233,17 +233,17 @@ namespace MihomoLauncher.Views {
         }
 
         /// <summary>
-        /// The argument order differs by kind: Covered and Ip pass the loser pair first, while
-        /// Partial and Keyword pass the winner pair first. The localized strings expect exactly
+        /// The argument order differs by kind: Priority and CidrContains pass the loser pair first,
+        /// while KeywordNested and Keyword pass the winner pair first. The localized strings expect exactly
         /// this order.
         /// </summary>
         private static string Detail(RuleConflict c, string w, string l) {
             switch (c.Kind) {
                 case ConflictKind.Same:     return Loc.T("Log_ConfSame", c.LoserItem);
-                case ConflictKind.Covered:  return Loc.T("Log_ConfCovered", c.LoserItem, l, c.WinnerItem, w);
-                case ConflictKind.Partial:  return Loc.T("Log_ConfPartial", c.WinnerItem, w, c.LoserItem, l);
+                case ConflictKind.Priority: return Loc.T("Log_ConfCovered", c.LoserItem, l, c.WinnerItem, w);
+                case ConflictKind.KeywordNested: return Loc.T("Log_ConfPartial", c.WinnerItem, w, c.LoserItem, l);
                 case ConflictKind.Keyword:  return Loc.T("Log_ConfKeyword", c.WinnerItem, w, c.LoserItem, l);
-                case ConflictKind.Ip:       return Loc.T("Log_ConfIp", c.LoserItem, l, c.WinnerItem, w);
+                case ConflictKind.CidrContains: return Loc.T("Log_ConfIp", c.LoserItem, l, c.WinnerItem, w);
                 default:                    return Loc.T("Log_ConfProgram", c.LoserItem);
             }
         }
