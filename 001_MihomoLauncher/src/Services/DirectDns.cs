@@ -356,7 +356,7 @@ namespace MihomoLauncher.Services
         {
             switch (p)
             {
-                case DnsProto.Tcp: return Loc.T("");
+                case DnsProto.Tcp: return Loc.T("Dns_ProtoTcp");
                 case DnsProto.DoT: return Loc.T("Dns_ProtoDoT");
                 case DnsProto.DoH: return Loc.T("Dns_ProtoDoH");
                 case DnsProto.DoH3: return Loc.T("Dns_ProtoDoH3");
