@@ -41,5 +41,7 @@ namespace MihomoLauncher.Models
         /// <summary>Id of the ClashSub slot whose DNS servers are used; "" = the user's list.</summary>
         public string DirectDnsSource { get; set; } = "";
         public bool FirewallKillSwitch { get; set; }
+        /// <summary>Salted hash of the access password (AccessLock); "" = no password.</summary>
+        public string AccessPasswordHash { get; set; } = "";
     }
 }

@@ -582,6 +582,8 @@ namespace MihomoLauncher.Views
             entry.LockNic = ChkLockNic.IsChecked == true && !string.IsNullOrEmpty(_lockCard);
             entry.Interfaces = SavedInterfaces();
             entry.KillSwitchBeforeDirect = _editing != null && _editing.KillSwitchBeforeDirect;
+            entry.Block = _editing != null && _editing.Block;
+            entry.AutoConnect = _editing != null && _editing.AutoConnect;
             entry.KillSwitch = ChkKillSwitch.IsChecked == true;
             entry.SkipCheck = ChkSkipCheck.IsChecked == true;
             entry.AutoIcon = ChkAutoIcon.IsChecked == true;

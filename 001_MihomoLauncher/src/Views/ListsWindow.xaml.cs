@@ -308,6 +308,7 @@ namespace MihomoLauncher.Views
             // and the selected row is not used instead.
             var targets = CheckedOrSelected(_appRows, GridApps.SelectedItem as AppRow).Where(t => !t.IsBuiltIn).ToList();
             if (targets.Count == 0) return;
+            if (!await LockPrompt.RequireAsync(this, _cfg)) return;
             var msg = targets.Count == 1 ? Loc.T("Set_DeleteOneFromList", targets[0].Name)
                                          : Loc.T("Set_DeleteRulesMany", targets.Count);
             if (!await OverlayDialog.ConfirmAsync(this, Loc.T("Set_DeleteRuleTitle"), msg,

@@ -64,8 +64,9 @@ namespace MihomoLauncher.Views {
 
             // GetDefaultView returns the single shared default view of s.Rows, so the filter and
             // sort set here also apply to any other control bound to that collection's default
-            // view.
+            // view. An earlier window's sort is cleared first, so reopening doesn't stack copies.
             _view = CollectionViewSource.GetDefaultView(s.Rows);
+            _view.SortDescriptions.Clear();
             // Items other than LogRow are always hidden.
             _view.Filter = o => o is LogRow r && Fits(r);
             _view.SortDescriptions.Add(
@@ -73,6 +74,7 @@ namespace MihomoLauncher.Views {
 
             /// <c>IsLiveSorting</c>: строку за ядром поднимает в голову сразу, а не после обновления.
             if (_view is ICollectionViewLiveShaping live && live.CanChangeLiveSorting) {
+                live.LiveSortingProperties.Clear();
                 live.LiveSortingProperties.Add(nameof(LogRow.Time));
                 live.IsLiveSorting = true;
             }

@@ -114,7 +114,10 @@ namespace MihomoLauncher.Views
             {
                 _sApp.Running(); _sApp.Done(await UninstallService.CloseLauncherAsync(System.Threading.CancellationToken.None)); Bar2.Value = (++done) / (double)total * 100;
                 _sEngine.Running(); _sEngine.Done(await UninstallService.StopMihomoAsync(System.Threading.CancellationToken.None)); Bar2.Value = (++done) / (double)total * 100;
-                _sAuto.Running(); _sAuto.Done(UninstallService.RemoveAutostart()); Bar2.Value = (++done) / (double)total * 100;
+                _sAuto.Running();
+                string ares = UninstallService.RemoveAutostart();
+                if (ares.StartsWith(Loc.T("Uni_ErrorPrefix"))) _sAuto.Fail(ares); else _sAuto.Done(ares);
+                Bar2.Value = (++done) / (double)total * 100;
                 _sService.Running();
                 string tres = await UninstallService.DeleteTaskAsync(System.Threading.CancellationToken.None);
                 // Failure is read from a localized prefix on the returned text, not from an
