@@ -8,6 +8,13 @@ namespace MihomoLauncher.Services
     using System.Windows.Interop;
     using System.Windows.Media;
 
+    /// <summary>A window rectangle as user32 reads and writes it.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    internal struct RECT
+    {
+        public int Left, Top, Right, Bottom;
+    }
+
     public static class UiHelpers
     {
         /// <summary>
@@ -111,11 +118,6 @@ namespace MihomoLauncher.Services
         [DllImport("user32.dll")]
         private static extern bool SetWindowPos(
             IntPtr hWnd, IntPtr after, int x, int y, int cx, int cy, uint flags);
-
-        private struct RECT
-        {
-            public int Left, Top, Right, Bottom;
-        }
 
         public static void FitHeightToContent(Window w)
         {

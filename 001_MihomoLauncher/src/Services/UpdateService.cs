@@ -203,7 +203,7 @@ namespace MihomoLauncher.Services
         }
 
         // ASN.mmdb — с API, sha256 сверяется по geo/manifest.json.
-        public static async Task<bool> EnsureAsnDbAsync(string workDir, System.Threading.CancellationToken ct)
+        public static async Task<bool> EnsureAsnDbAsync(string workDir, System.Threading.CancellationToken ct = default)
         {
             if (string.IsNullOrWhiteSpace(workDir)) return false;
             string target = Path.Combine(workDir, "ASN.mmdb");
@@ -320,7 +320,7 @@ namespace MihomoLauncher.Services
         // НЕ трогаем exe, пока zip не скачан и sha256 не совпал.
         public static async Task<bool> UpdateMihomoAsync(
             AppConfig cfg, string newVersion, string zipUrl,
-            Action<int> onPercent, System.Threading.CancellationToken ct)
+            Action<int> onPercent, System.Threading.CancellationToken ct = default)
         {
             string target = (cfg?.MihomoExePath ?? "").Trim();
             if (target.Length == 0) { Log.Info("Установка движка прервана: не задан путь к exe."); return false; }
@@ -410,7 +410,7 @@ namespace MihomoLauncher.Services
         // ============================================================
         // Скачиваем во временный файл, затем заменяем базу и записываем новую дату.
         public static async Task<bool> UpdateGeoAsync(string newDate, Action<int> onPercent,
-            System.Threading.CancellationToken ct)
+            System.Threading.CancellationToken ct = default)
         {
             string dir = GeoIpService.MaxmindDir;
             Directory.CreateDirectory(dir);
@@ -440,7 +440,7 @@ namespace MihomoLauncher.Services
         // ============================================================
         public static async Task<bool> StartAppUpdateAsync(
             Action<string> onStatus, Action<int> onPercent,
-            System.Threading.CancellationToken ct)
+            System.Threading.CancellationToken ct = default)
         {
             string root = VersionInfo.InstallRoot;
             string stage = StageDir;

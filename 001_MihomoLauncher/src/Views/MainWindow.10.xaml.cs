@@ -89,7 +89,7 @@ namespace MihomoLauncher.Views
             }
         }
 
-        private List<RuleDef> BuildVpnRules(List<AppEntry> vpnApps, Dictionary<string, string> assignment, List<AppEntry> trialApps, string trialProxy)
+        private List<RuleDef> BuildVpnRules(List<AppEntry> vpnApps, Dictionary<string, string> assignment, List<AppEntry> trialApps = null, string trialProxy = null)
         {
             var rules = new List<RuleDef>();
             var trialIds = new HashSet<string>((trialApps ?? Enumerable.Empty<AppEntry>()).Select(a => a.Id));
@@ -239,7 +239,7 @@ namespace MihomoLauncher.Views
             return result;
         }
 
-        private async Task<bool> EnsureMihomoRunningAsync(CancellationToken ct)
+        private async Task<bool> EnsureMihomoRunningAsync(CancellationToken ct = default)
         {
             bool running = await EnsureMihomoRunningCoreAsync(ct).ConfigureAwait(true);
             // The call result and _engineBroken are equal only when the state has changed (running
@@ -544,6 +544,18 @@ namespace MihomoLauncher.Views
             catch
             {
             }
+        }
+
+        /// <summary>
+        /// Why the engine didn't start, as a dialog; the dialog goes away by itself once the
+        /// engine answers again (the health check cancels _engineFailureDismiss).
+        /// </summary>
+        private async Task ShowEngineFailureAsync(string title)
+        {
+            try { _engineFailureDismiss?.Cancel(); } catch { }
+            if (_hidden) { await ShowDialog(title, EngineNoStartBody()).ConfigureAwait(true); return; }
+            _engineFailureDismiss = new CancellationTokenSource();
+            await OverlayDialog.MessageAsync(this, title, EngineNoStartBody(), "OK", _engineFailureDismiss.Token).ConfigureAwait(true);
         }
 
         private string EngineNoStartBody()

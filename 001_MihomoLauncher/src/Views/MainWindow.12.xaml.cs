@@ -330,7 +330,7 @@ namespace MihomoLauncher.Views
                     });
                     Grid.SetColumn(text, 1);
                     row.Children.Add(text);
-                    var line = MakePickerRow(row, false, () =>
+                    var line = NicNameWrap(row, false, () =>
                     {
                         // A row click replaces the whole order with this one card. The save
                         // happens in Closed.
@@ -385,6 +385,53 @@ namespace MihomoLauncher.Views
             popup.IsOpen = true;
         }
 
+        /// <summary>Окно скорости: график за hours часов, плитки «сейчас · пик · средняя · скачано ·
+        /// отдано» и итог за всё время ведения истории. Легенда (если передана) видна, когда есть что
+        /// объяснять.</summary>
+        private void RedrawSpeedHistory(AppEntry e, SpeedDayChart chart, int hours, System.Windows.Controls.Primitives.UniformGrid stats, TextBlock totalText, Panel legend)
+        {
+            int min = hours * 60;
+            var buckets = SpeedHistory.Get(e.Id, min);
+            // The span in minutes is hours × 60. For example, 6 hours gives 360 minutes and
+            // passes 2 and 60, and 24 hours gives 1440 minutes and passes 5 and 180.
+            chart.Set(buckets, min, hours == 24 ? 5 : hours == 6 ? 2 : 1, hours == 24 ? 180 : hours == 6 ? 60 : NicIpRefreshMinutes);
+            // The first element of the stored array is used, or 0 when this entry has no
+            // reading yet.
+            var speedNow = _speedNow.TryGetValue(e.Id, out var v) ? v[0] : 0;
+            // This is null when the span has no buckets, and the tile then shows a dash.
+            var peak = buckets.OrderByDescending(b => b.PeakDown).FirstOrDefault();
+            double count = buckets.Sum(b => b.Count);
+            double totalDown = buckets.Sum(b => b.Down);
+            double totalUp = buckets.Sum(b => b.Up);
+
+            stats.Children.Clear();
+            // × 8 / 1,000,000 turns bytes per second into Mbit/s. For example, 625,000 B/s is
+            // 5 Mbit/s. Below 0.005 Mbit/s, which is 625 B/s, no colour brush is applied.
+            stats.Children.Add(NicStatCell(MihomoLauncher.Services.Loc.T("Main_SpeedNow"), Mbit(speedNow), MihomoLauncher.Services.Loc.T("Main_SpeedMbit"),
+                speedNow * 8 / 1_000_000.0 >= 0.005 ? SpeedBrush(speedNow * 8 / 1_000_000.0) : null));
+            stats.Children.Add(NicStatCell(MihomoLauncher.Services.Loc.T("Main_SpeedPeak"), peak == null ? "—" : Mbit(peak.PeakDown),
+                peak == null ? "" : "· " + SpeedHistory.TimeOf(peak.Minute).ToLocalTime().ToString("HH:mm"), null));
+            // The average is total downloaded divided by summed bucket counts. A zero count
+            // shows a dash instead of dividing by zero.
+            stats.Children.Add(NicStatCell(MihomoLauncher.Services.Loc.T("Main_SpeedAvgLong"), count > 0 ? Mbit(totalDown / count) : "—",
+                MihomoLauncher.Services.Loc.T("Main_SpeedMbit"), null));
+            stats.Children.Add(NicStatCell(MihomoLauncher.Services.Loc.T("Main_SpeedDown"), FormatSpeed(totalDown), "", null));
+            stats.Children.Add(NicStatCell(MihomoLauncher.Services.Loc.T("Main_SpeedUp"), FormatSpeed(totalUp), "", null));
+
+            // Скачано/отдано — всего за время ведения истории: одна строка под блоком.
+            var tot = SpeedHistory.GetTotal(e.Id);
+            totalText.Text = tot != null
+                ? MihomoLauncher.Services.Loc.T("Main_SpeedTotal", SpeedHistory.TimeOf(tot.Since).ToLocalTime().ToString("dd.MM.yyyy HH:mm")) + "\n"
+                  + MihomoLauncher.Services.Loc.T("Main_SpeedTotalDown", FormatSpeed(tot.Down)) + "\n"
+                  + MihomoLauncher.Services.Loc.T("Main_SpeedTotalUp", FormatSpeed(tot.Up))
+                : MihomoLauncher.Services.Loc.T("Main_SpeedTotalNone");
+            if (legend != null) legend.Visibility = buckets.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>Первая отрисовка окна скорости плитки: сутки.</summary>
+        private void ApplySpeedView(AppEntry entry, SpeedDayChart chart, WrapPanel legend, System.Windows.Controls.Primitives.UniformGrid stats, TextBlock totalText)
+            => RedrawSpeedHistory(entry, chart, 24, stats, totalText, legend);
+
         /// <summary>Окно «Текущая скорость»: сейчас · пик · средняя · скачано · отдано, график
         /// за 1 / 6 / 24 часа и итог за всё время ведения истории.</summary>
         private void RunSpeedWindow(AppEntry e, Action whoStop = null)
@@ -395,47 +442,13 @@ namespace MihomoLauncher.Views
             SpeedWindow win = null;
             var chart = new SpeedDayChart();
 
-            var stats = new System.Windows.Controls.Primitives.UniformGrid { Columns = 4 };
+            var stats = new System.Windows.Controls.Primitives.UniformGrid { Columns = 5 };
             var totalText = new TextBlock { FontSize = 11.5, Foreground = Theme.TextMuted, Margin = new Thickness(0, 6, 0, 0) };
             var tabs = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
 
             void Refresh()
             {
-                int min = hours * 60;
-                var buckets = SpeedHistory.Get(e.Id, min);
-                // The span in minutes is hours × 60. For example, 6 hours gives 360 minutes and
-                // passes 2 and 60, and 24 hours gives 1440 minutes and passes 5 and 180.
-                chart.Set(buckets, min, hours == 24 ? 5 : hours == 6 ? 2 : 1, hours == 24 ? 180 : hours == 6 ? 60 : NicIpRefreshMinutes);
-                // The first element of the stored array is used, or 0 when this entry has no
-                // reading yet.
-                var speedNow = _speedNow.TryGetValue(e.Id, out var v) ? v[0] : 0;
-                // This is null when the span has no buckets, and the tile then shows a dash.
-                var peak = buckets.OrderByDescending(b => b.PeakDown).FirstOrDefault();
-                double count = buckets.Sum(b => b.Count);
-                double totalDown = buckets.Sum(b => b.Down);
-                double totalUp = buckets.Sum(b => b.Up);
-
-                stats.Children.Clear();
-                // × 8 / 1,000,000 turns bytes per second into Mbit/s. For example, 625,000 B/s is
-                // 5 Mbit/s. Below 0.005 Mbit/s, which is 625 B/s, no colour brush is applied.
-                stats.Children.Add(MetricTile(MihomoLauncher.Services.Loc.T("Main_SpeedNow"), Mbit(speedNow), MihomoLauncher.Services.Loc.T("Main_SpeedMbit"),
-                    speedNow * 8 / 1_000_000.0 >= 0.005 ? SpeedBrush(speedNow * 8 / 1_000_000.0) : null));
-                stats.Children.Add(MetricTile(MihomoLauncher.Services.Loc.T("Main_SpeedPeak"), peak == null ? "—" : Mbit(peak.PeakDown),
-                    peak == null ? "" : "· " + SpeedHistory.TimeOf(peak.Minute).ToLocalTime().ToString("HH:mm"), null));
-                // The average is total downloaded divided by summed bucket counts. A zero count
-                // shows a dash instead of dividing by zero.
-                stats.Children.Add(MetricTile(MihomoLauncher.Services.Loc.T("Main_SpeedAvgLong"), count > 0 ? Mbit(totalDown / count) : "—",
-                    MihomoLauncher.Services.Loc.T("Main_SpeedMbit"), null));
-                stats.Children.Add(MetricTile(MihomoLauncher.Services.Loc.T("Main_SpeedDown"), FormatBytes(totalDown), "", null));
-                stats.Children.Add(MetricTile(MihomoLauncher.Services.Loc.T("Main_SpeedUp"), FormatBytes(totalUp), "", null));
-
-                // Скачано/отдано — всего за время ведения истории: одна строка под блоком.
-                var tot = SpeedHistory.GetTotal(e.Id);
-                totalText.Text = tot != null
-                    ? MihomoLauncher.Services.Loc.T("Main_SpeedTotal", SpeedHistory.TimeOf(tot.Since).ToLocalTime().ToString("dd.MM.yyyy HH:mm")) + "\n"
-                      + MihomoLauncher.Services.Loc.T("Main_SpeedTotalDown", FormatBytes(tot.Down)) + "\n"
-                      + MihomoLauncher.Services.Loc.T("Main_SpeedTotalUp", FormatBytes(tot.Up))
-                    : MihomoLauncher.Services.Loc.T("Main_SpeedTotalNone");
+                RedrawSpeedHistory(e, chart, hours, stats, totalText, null);
 
                 // The tabs are rebuilt on every refresh so that the highlight follows the current
                 // span.
@@ -471,11 +484,8 @@ namespace MihomoLauncher.Views
             };
             closeButton.Click += (s, a) => win.Close();
 
-            win = new SpeedWindow
-            {
-                Owner = this,
-                Title = MihomoLauncher.Services.Loc.T("Main_SpeedTitle") + e.Name + "»",
-                Content = new StackPanel
+            win = new SpeedWindow(MihomoLauncher.Services.Loc.T("Main_SpeedTitle", e.Name),
+                new StackPanel
                 {
                     Margin = new Thickness(16),
                     Children =
@@ -486,8 +496,7 @@ namespace MihomoLauncher.Views
                         tabs,
                         closeButton,
                     },
-                },
-            };
+                }) { Owner = this };
             if (whoStop != null) win.Closed += (s, a) => whoStop();
             // Stop the timer with the window, or its ticks would keep rebuilding a closed window's
             // content.

@@ -317,7 +317,7 @@ public partial class MainWindow : FluentWindow
           aRows[n].Opacity = 1.0;
           SetSpeed(aDown[n], null);
           SetSpeed(aUp[n], null);
-          aHost[n].ToolTip = null;
+          aHost[n].ToolTip = aPlace[n].ToolTip = aIsp[n].ToolTip = null;
           continue;
         }
 

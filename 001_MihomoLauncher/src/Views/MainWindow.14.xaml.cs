@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using MihomoLauncher.Models;
 using MihomoLauncher.Services;
-using MihomoLauncher.Views.Controls;
 using WpfUi = Wpf.Ui.Controls;
 
 namespace MihomoLauncher.Views;
@@ -43,7 +42,7 @@ public partial class MainWindow
 
     /// <summary>Connect one app: walk the whole chain of configured VPN variants (primary → variants in
     /// order, wrapping around) until one is really up, leaving apps not under that VPN on direct internet.</summary>
-    public async Task ReconnectAppAsync(AppEntry? entry, bool manual = false, string? onlySlotId = null)
+    public async Task ReconnectOneAsync(AppEntry? entry, bool manual = false, string? onlySlotId = null)
     {
         if (entry is null || !entry.RequiresVpn)
         {
@@ -212,7 +211,7 @@ public partial class MainWindow
                 else
                 {
                     StatusFoot.Text = Loc.T("Main_FootProbingApp", entry.Name, slot.Name);
-                    works = (await ProbeAppsAsync(new List<AppEntry> { entry }, ct: ct).ConfigureAwait(true)).TryGetValue(entry.Id, out var yes) && yes;
+                    works = (await ProbeAppsAsync(new List<AppEntry> { entry }, null, ct).ConfigureAwait(true)).TryGetValue(entry.Id, out var yes) && yes;
                 }
                 if (ct.IsCancellationRequested) { return; }
                 if (works && entry.AutoConnect)
@@ -254,4 +253,10 @@ public partial class MainWindow
             await ShowUnreadableSlotsAsync(Loc.T("Main_ConnectFailedTitle", entry.Name), unreadable).ConfigureAwait(true);
         }
     }
+
+    /// <summary>The slot a rule is pinned to: the hunt then tries that slot alone.</summary>
+    private static bool OrderMatches(VpnSlot s, string forcedId) => s != null && s.Id == forcedId;
+
+    /// <summary>Two parsed slots are one engine proxy when they carry the same proxy name.</summary>
+    private static bool SameProxy(ParsedProxy a, ParsedProxy b) => a != null && b != null && a.ProxyName == b.ProxyName;
 }

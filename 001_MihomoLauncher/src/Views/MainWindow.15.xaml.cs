@@ -13,7 +13,7 @@ namespace MihomoLauncher.Views;
 
 public partial class MainWindow : FluentWindow
 {
-    private async Task RunConnectAsync(bool manual)
+    private async Task RunCheckFlowAsync(int nodeWaitSeconds, bool manual = false)
     {
         // Any exception from cancelling the earlier run is ignored, so a new run always gets its
         // own fresh token.

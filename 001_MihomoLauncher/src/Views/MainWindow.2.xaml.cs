@@ -15,7 +15,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using MihomoLauncher.Models;
 using MihomoLauncher.Services;
-using MihomoLauncher.ViewModels;
 using Wpf.Ui.Appearance;
 
 
@@ -42,7 +41,7 @@ namespace MihomoLauncher.Views
             get { return _mihomo == null ? null : Path.Combine(_mihomo.WorkDir, "ASN.mmdb"); }
         }
 
-        // The list of cards opens in a popup under the anchor.
+        // The list of cards opens in the card picker (OpenTileNicPicker).
         private void ShowNicPicker(AppEntry entry, FrameworkElement anchor)
         {
             // _vpnPicker holds only one popup. The old one is closed first because StaysOpen keeps
@@ -62,70 +61,8 @@ namespace MihomoLauncher.Views
             // current, so none appears twice.
             foreach (var m in NetCards.Chosen(entry, current).Where(c => !c.Present)) all.Add(m);
 
-            // StaysOpen means the popup never closes on an outside click by itself.
-            // AllowsTransparency lets the rounded corners and the shadow show.
-            var popup = new Popup
-            {
-                PlacementTarget = anchor,
-                Placement = PlacementMode.Bottom,
-                VerticalOffset = 4,
-                StaysOpen = true,
-                AllowsTransparency = true,
-                PopupAnimation = PopupAnimation.Fade,
-            };
-
-            var list = new StackPanel { Margin = new Thickness(4) };
-
-            // The right and bottom margin leave room inside the popup for the shadow, which falls
-            // down and to the right, so it is not clipped.
-            var shell = new Border
-            {
-                MinWidth = 260,
-                Background = Theme.OverlayCardBg,
-                BorderBrush = Theme.PickerBorder,
-                BorderThickness = new Thickness(1),
-                CornerRadius = new CornerRadius(8),
-                Margin = new Thickness(0, 0, 12, 14),
-                // Focusable so the shell answers the keys itself.
-                Focusable = true,
-                Effect = new DropShadowEffect { Color = Theme.ShadowColor, BlurRadius = 14, ShadowDepth = 4, Opacity = 0.9 },
-                Child = list,
-            };
-            shell.KeyDown += (s, e) =>
-            {
-                if (e.Key == Key.Escape) { popup.IsOpen = false; e.Handled = true; }
-            };
-            popup.Child = shell;
-
-            // Focus is posted to the dispatcher so it runs after the popup has finished opening.
-            // Escape only reaches the shell once it has focus.
-            popup.Opened += (s, e) => Dispatcher.BeginInvoke((Action)(() => shell.Focus()));
-
-            // a clear sheet over the window's content while the picker is open.
-            var sheet = new Grid { Background = Brushes.Transparent };
-            var rootGrid = Content as Grid;
-            // If the content is not a Grid, no sheet is added, and the Closed handler skips
-            // removal too.
-            if (rootGrid != null)
-            {
-                // The spans are set only when there are several rows or columns. With one or none,
-                // the default span already covers the grid.
-                if (rootGrid.RowDefinitions.Count > 1) Grid.SetRowSpan(sheet, rootGrid.RowDefinitions.Count);
-                if (rootGrid.ColumnDefinitions.Count > 1) Grid.SetColumnSpan(sheet, rootGrid.ColumnDefinitions.Count);
-                // The Transparent background, unlike a null one, is hit-testable. With this
-                // z-index the sheet catches clicks on the window content while the picker is open.
-                Panel.SetZIndex(sheet, 900);
-                rootGrid.Children.Add(sheet);
-            }
-            // Every way of closing (Escape or outside dismissal) runs through Closed, so the sheet
-            // is always taken off.
-            popup.Closed += (s, e) =>
-            {
-                if (rootGrid != null) rootGrid.Children.Remove(sheet);
-            };
-
-            _vpnPicker = popup;
-            popup.IsOpen = true;
+            // The rows, the order and saving them live in OpenTileNicPicker.
+            OpenTileNicPicker(entry, all);
         }
         private async Task ShowSpeedHistoryAsync(AppEntry entry)
         {
@@ -256,6 +193,7 @@ namespace MihomoLauncher.Views
             ApplySpeedView(entry, chart, legend, stats, totalText);
 
             win = new SpeedWindow(Loc.T("Main_SpeedTitle", entry.IsAllTraffic ? AllTrafficName() : entry.Name), content, false) { Owner = this };
+            clearHistory.Click += (s, e) => ClearTileSpeedHistory(win, entry, () => RedrawSpeedHistory(entry, chart, hours, stats, totalText, null));
             // Index 4 is the ContentControl added as the fifth child above. Adding or removing a
             // child before it breaks this cast, so keep the two in step.
             var whoHost = (ContentControl)content.Children[4];
@@ -344,6 +282,8 @@ namespace MihomoLauncher.Views
         // The who panel: the exit line on top, programs on the left, remote addresses on the right.
         private UIElement BuildSpeedWho(AppEntry entry, Window win, bool detached, string initialSelected, out Action stop)
         {
+            // The panel's logic (rendering, selection, column fitting) lives in WhoView.
+            var view = new WhoView { owner = this, win = win, entry = entry, selected = initialSelected };
             var exitText = new TextBlock
             {
                 FontSize = 12.5,
@@ -370,7 +310,7 @@ namespace MihomoLauncher.Views
                 // An element can have only one logical parent. The scroll box must leave progDock
                 // before StripedUnder takes it, or WPF throws.
                 progDock.Children.Remove(progScroll);
-                progDock.Children.Add(StripedUnder(progScroll, out _));
+                progDock.Children.Add(StripedUnder(progScroll, out view.progStripes));
             }
             var leftPane = Pane(new DockPanel { Children = { leftHead, progDock } }, new Thickness(6));
 
@@ -412,6 +352,7 @@ namespace MihomoLauncher.Views
                 // A DockPanel fills its space with the last child, so the right-docked button is
                 // added before the title, which takes what is left.
                 DockPanel.SetDock(detach, Dock.Right);
+                detach.MouseLeftButtonUp += view.OnTileWhoClick;
                 rightTop.Children.Add(detach);
             }
             rightTop.Children.Add(rightHead);
@@ -438,7 +379,7 @@ namespace MihomoLauncher.Views
             {
                 // Same rule as on the left: the box is detached before it is rehung.
                 addrDock.Children.Remove(addrScroll);
-                addrDock.Children.Add(StripedUnder(addrScroll, out _));
+                addrDock.Children.Add(StripedUnder(addrScroll, out view.addrStripes));
             }
 
             var empty = new TextBlock
@@ -472,8 +413,24 @@ namespace MihomoLauncher.Views
             root.Children.Add(panes);
 
             var timer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromSeconds(2) };
+            view.exitText = exitText; view.leftHead = leftHead; view.rightHead = rightHead; view.empty = empty;
+            view.progScroll = progScroll; view.progHeader = progHeader; view.progBody = progBody; view.progCols = progCols;
+            view.progRows = new List<Border>(); view.progName = new List<TextBlock>(); view.progSub = new List<TextBlock>(); view.progDown = new List<TextBlock>();
+            view.addrScroll = addrScroll; view.addrHeader = addrHeader; view.addrBody = addrBody; view.addrCols = addrCols;
+            view.aRows = new List<Border>(); view.aGrids = new List<Grid>(); view.aHost = new List<TextBlock>(); view.aIp = new List<TextBlock>();
+            view.aCc = new List<Border>(); view.aCcText = new List<TextBlock>(); view.aPlace = new List<TextBlock>(); view.aIsp = new List<TextBlock>();
+            view.aDown = new List<TextBlock>(); view.aUp = new List<TextBlock>();
+            // Each text column wants its widest text and never goes below these widths.
+            view.want = new double[3]; view.least = new double[] { 110, 90, 70 };
+            view.timer = timer;
+            view.refresh = view.Render;
+            progScroll.ScrollChanged += view.OnProgScrollChanged;
+            addrScroll.ScrollChanged += view.OnAddrScrollChanged;
+            addrScroll.SizeChanged += view.OnAddrSizeChanged;
+            timer.Tick += view.OnTick;
+            view.Render();
             timer.Start();
-            stop = () => timer.Stop();
+            stop = view.StopTimer;
             return root;
         }
 

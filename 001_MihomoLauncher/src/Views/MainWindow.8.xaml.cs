@@ -553,7 +553,7 @@ namespace MihomoLauncher.Views
                     overlay.Children.Add(MakeCornerChip(SymbolRegular.ArrowRight24, 13,
                         new Thickness(0, 31, 5, 0), HorizontalAlignment.Right,
                         KillTip(entry, "Main_TipDisconnectOne"), busyOther, () => DisconnectOneRule(entry),
-                        killOn: entry.KillSwitch));
+                        guard: entry.KillSwitch));
                     if (active)
                     {
                         overlay.Children.Add(new ProgressRing
@@ -576,7 +576,7 @@ namespace MihomoLauncher.Views
                     overlay.Children.Add(MakeCornerChip(SymbolRegular.ArrowUp24, 14,
                         new Thickness(0, 31, 5, 0), HorizontalAlignment.Right,
                         KillTip(entry, "Main_TipConnectOne"), _reconnectingId != null,
-                        async () => await ReconnectOneAsync(entry, true, viaSlot), killOn: entry.KillSwitch));
+                        async () => await ReconnectOneAsync(entry, true, viaSlot), guard: entry.KillSwitch));
                 }
             }
 
@@ -605,7 +605,7 @@ namespace MihomoLauncher.Views
                 var openBtn = MakeCornerChip(SymbolRegular.Info24, 14,
                     new Thickness(0, 5, 0, 0), HorizontalAlignment.Center,
                     Loc.T("Main_TipBuiltInHelp"), false, () => _ = ShowBuiltInHelpAsync(entry),
-                    iconColor: Theme.SpeedGreen);
+                    iconBrush: Theme.SpeedGreen);
                 var helpBox = new Grid
                 {
                     HorizontalAlignment = HorizontalAlignment.Center,

@@ -4,7 +4,7 @@ using MihomoLauncher.Services;
 using MihomoLauncher.Models;
 
 namespace MihomoLauncher.Views {
-public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, System.Windows.Markup.IComponentConnector {
+public partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
 	/// <summary>
 	/// Waits up to 90 s for a network, polling every 3 s, then runs the check at most twice: first
 	/// with 40, then with 20. A second attempt happens only while the window is hidden, nothing got
@@ -306,7 +306,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow, System.Windows.M
 			_appliedAssignment[kv.Key] = kv.Value;
 		}
 	}
-	private async System.Threading.Tasks.Task ArmKillSwitchAsync(System.Threading.CancellationToken ct) {
+	private async System.Threading.Tasks.Task ArmKillSwitchAsync(System.Threading.CancellationToken ct = default) {
 		try {
 			bool changed = _mihomo.WriteConfig(MihomoConfigBuilder.BuildArmed(_config));
 			// The config file is written even when the API is down. Only the reload and the

@@ -549,7 +549,7 @@ public partial class MainWindow : Ui.FluentWindow
         };
 
         // Верхние кнопки и таймер отключения.
-        BtnDisconnect = ToolButton(null, OnDisconnect);
+        BtnDisconnect = ToolButton(null, (s, e) => DisconnectAllAsync());
         BtnVpnMatrix = ToolButton(null, OnOpenVpnMatrix);
         BtnVpnList = ToolButton(null, OnOpenVpnList);
         BtnRulesList = ToolButton(null, OnOpenRulesList);

@@ -22,13 +22,6 @@ namespace MihomoLauncher.Views
         /// single entry.
         /// </summary>
         readonly Dictionary<string, string> _statsHostIp = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        enum StatsVerdict
-        {
-            Local,
-            Global,
-            Unresolved
-        }
-
         readonly Dictionary<string, StatsVerdict> _statsVerdicts = new Dictionary<string, StatsVerdict>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
         /// Several callers can wait on one host. Each waiting callback is queued under that host

@@ -22,6 +22,8 @@ namespace MihomoLauncher.Views
         private bool _serviceMoveRunning;
         private const int SilentMoveWaitSeconds = 60;
         private const int NicIpRefreshMinutes = 10;
+        /// <summary>How often an open speed window redraws.</summary>
+        private static readonly TimeSpan UiTick = TimeSpan.FromSeconds(5);
         private const int NicIpRetrySeconds = 60;
         private const int NicIpSoftRetrySeconds = 15;
         private const int NicIpFailsToShow = 2;
@@ -136,57 +138,6 @@ namespace MihomoLauncher.Views
         private const double TileExtraH = 4d;
         private const double TileTitleDrop = 3d;
         private CancellationTokenSource _engineFailureDismiss;
-
-        internal Wpf.Ui.Controls.TitleBar TitleBarMain;
-        internal Image ImgCaptionIcon;
-        internal TextBlock TxtCaption;
-        internal WrapPanel TitleTools;
-        internal Wpf.Ui.Controls.Button BtnLang;
-        internal Wpf.Ui.Controls.SymbolIcon IcoLang;
-        internal TextBlock LangCode;
-        internal Wpf.Ui.Controls.Button BtnWebsite;
-        internal Wpf.Ui.Controls.SymbolIcon IcoWebsite;
-        internal Wpf.Ui.Controls.Button BtnLog;
-        internal Wpf.Ui.Controls.SymbolIcon IcoLog;
-        internal Wpf.Ui.Controls.Button BtnSettings;
-        internal Wpf.Ui.Controls.SymbolIcon IcoSettings;
-        internal Wpf.Ui.Controls.Button BtnExitApp;
-        internal Wpf.Ui.Controls.SymbolIcon IcoExit;
-        internal Grid ResultRoot;
-        internal ContentControl BodyTools;
-        internal WrapPanel TopButtons;
-        internal Wpf.Ui.Controls.Button BtnDisconnect;
-        internal Wpf.Ui.Controls.Button BtnVpnMatrix;
-        internal Wpf.Ui.Controls.Button BtnVpnList;
-        internal Wpf.Ui.Controls.Button BtnRulesList;
-        internal Wpf.Ui.Controls.Button BtnDns;
-        internal Wpf.Ui.Controls.SymbolIcon IcoDns;
-        internal Border KillTimerBox;
-        internal Wpf.Ui.Controls.ToggleSwitch SwitchSafeMode;
-        internal TextBlock KillCountdown;
-        internal TextBlock KillLabel;
-        internal Border KillHelpHit;
-        internal Wpf.Ui.Controls.Button BtnInstallEngine;
-        internal Wpf.Ui.Controls.Button BtnUpdate;
-        internal StackPanel TilesArea;
-        internal ItemsControl TilesPanel;
-        internal WrapPanel TabsPanel;
-        internal Border StatsStrip;
-        internal StackPanel StatsLines;
-        internal Border TopBanner;
-        internal TextBlock BannerText;
-        internal TextBlock StatusFoot;
-        internal WrapPanel StatsPing;
-        internal Grid StatsBlocksRow;
-        internal TextBlock StatsCounters;
-        internal TextBlock StatsTicker;
-        internal WrapPanel StatsNics;
-        internal Grid ConnectingOverlay;
-        internal TextBlock ConnectingTitle;
-        internal TextBlock ConnectingDetail;
-        internal Wpf.Ui.Controls.ProgressRing ConnectingRing;
-        internal ProgressBar UpdateBar;
-        internal Wpf.Ui.Controls.Button BtnCancel;
 
         [DllImport("user32.dll", EntryPoint = "GetForegroundWindow")]
         private static extern IntPtr GetForegroundWindow();

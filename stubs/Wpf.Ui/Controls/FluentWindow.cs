@@ -1,5 +1,6 @@
 // Stand-in for the WPF-UI library (not served by any registry here): only what MihomoLauncher uses.
 using System.Windows;
+using System.Windows.Media;
 using System.Windows.Shell;
 
 namespace Wpf.Ui.Controls
@@ -7,6 +8,13 @@ namespace Wpf.Ui.Controls
     /// <summary>A Window whose client area can take over the system caption (a TitleBar then acts as the caption).</summary>
     public class FluentWindow : Window
     {
+        /// <summary>The dark application theme the windows are drawn for.</summary>
+        public FluentWindow()
+        {
+            Background = new SolidColorBrush(Color.FromRgb(0x20, 0x20, 0x24));
+            Foreground = new SolidColorBrush(Color.FromRgb(0xF1, 0xF1, 0xF4));
+        }
+
         public static readonly DependencyProperty ExtendsContentIntoTitleBarProperty = DependencyProperty.Register(
             nameof(ExtendsContentIntoTitleBar), typeof(bool), typeof(FluentWindow),
             new PropertyMetadata(false, OnExtendsContentIntoTitleBarChanged));
