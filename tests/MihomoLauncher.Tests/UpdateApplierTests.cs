@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using MihomoLauncher.Services;
+using Xunit;
+
+namespace MihomoLauncher.Tests
+{
+    public class UpdateApplierTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "ml-upd-" + Guid.NewGuid().ToString("N"));
+        private readonly string _root, _src;
+
+        public UpdateApplierTests()
+        {
+            _root = Path.Combine(_dir, "app");
+            _src = Path.Combine(_dir, "new");
+            void Put(string path, string text) { Directory.CreateDirectory(Path.GetDirectoryName(path)); File.WriteAllText(path, text); }
+            Put(Path.Combine(_root, "Data", "old.dll"), "old");
+            Put(Path.Combine(_root, "MihomoLauncher.exe"), "old exe");
+            Put(Path.Combine(_root, "Data.old", "stale.dll"), "stale");
+            Put(Path.Combine(_root, "MihomoLauncher.exe.old"), "stale exe");
+            Put(Path.Combine(_root, "DataUser", "config.xml"), "user");
+            Put(Path.Combine(_src, "Data", "sub", "new.dll"), "new");
+            Put(Path.Combine(_src, "MihomoLauncher.exe"), "new exe");
+        }
+
+        public void Dispose() => Directory.Delete(_dir, true);
+
+        private string Read(params string[] parts) => File.ReadAllText(Path.Combine(_root, Path.Combine(parts)));
+
+        [Fact]
+        public void TheUpdaterArgumentsAreRecognisedAndRead()
+        {
+            Assert.True(UpdateApplier.IsUpdaterMode(new[] { "--APPLY-UPDATE" }));
+            Assert.False(UpdateApplier.IsUpdaterMode(new[] { "--autostart", "--apply-update" }));
+            Assert.False(UpdateApplier.IsUpdaterMode(Array.Empty<string>()));
+            Assert.False(UpdateApplier.IsUpdaterMode(null));
+
+            var o = UpdateApplier.Parse(new[] { "--apply-update", "4321", " " + _root + "\\ ", _src + "\\" });
+            Assert.Equal((4321, _root, _src), (o.OldPid, o.InstallRoot, o.SrcRoot));
+
+            var d = UpdateApplier.Parse(new[] { "--apply-update", "x", _root, " " });
+            Assert.Equal(0, d.OldPid);
+            Assert.StartsWith(AppContext.BaseDirectory.TrimEnd('\\', '/'), d.SrcRoot);
+        }
+
+        [Fact]
+        public void SwapInPutsTheNewVersionInPlaceAndClearsWhatWasSetAside()
+        {
+            var opt = UpdateApplier.Parse(new[] { "--apply-update", "0", _root, _src });
+            bool copying = false;
+            var pct = new List<int>();
+
+            UpdateApplier.SwapIn(opt, () => copying = true, pct.Add, CancellationToken.None);
+
+            Assert.True(copying);
+            Assert.Equal(100, pct[pct.Count - 1]);
+            Assert.Equal("new", Read("Data", "sub", "new.dll"));
+            Assert.False(File.Exists(Path.Combine(_root, "Data", "old.dll")));
+            Assert.Equal("new exe", Read("MihomoLauncher.exe"));
+            Assert.Equal("user", Read("DataUser", "config.xml"));
+            Assert.Empty(Directory.GetDirectories(_root, "Data.old*"));
+            Assert.Empty(Directory.GetFiles(_root, "*.old*"));
+            Assert.True(File.Exists(Path.Combine(_root, "DataUser", "logs", "update.log")));
+        }
+
+        [Fact]
+        public void AFailedCopyPutsTheOldVersionBack()
+        {
+            var opt = UpdateApplier.Parse(new[] { "--apply-update", "0", _root, Path.Combine(_dir, "missing") });
+
+            var ex = Assert.Throws<UpdateBlockedException>(() => UpdateApplier.SwapIn(opt, null, null, CancellationToken.None));
+
+            Assert.True(ex.RolledBack);
+            Assert.Equal("old", Read("Data", "old.dll"));
+            Assert.Equal("old exe", Read("MihomoLauncher.exe"));
+            Assert.Empty(Directory.GetDirectories(_root, "Data.old*"));
+        }
+    }
+}
