@@ -126,19 +126,10 @@ namespace MihomoLauncher.Views
         }
 
         /// <summary>
-        /// Lookup order: an explicit CheckUrl, then Path if it is a URL, then the first URL among
-        /// Arguments; an empty string means there is nothing to check.
+        /// Lookup order: an explicit CheckUrl, then the first site's URL; an empty string means
+        /// there is nothing to check.
         /// </summary>
-        private static string ResolveCheckUrl(AppEntry app)
-        {
-            if (app == null)
-                return "";
-            if (!string.IsNullOrWhiteSpace(app.CheckUrl))
-                return app.CheckUrl.Trim();
-            if (IsUrl(app.Path))
-                return app.Path.Trim();
-            return ExtractUrl(app.Arguments);
-        }
+        private static string ResolveCheckUrl(AppEntry app) => MihomoConfigBuilder.ResolveCheckUrl(app);
 
         private static bool IsUrl(string s)
         {

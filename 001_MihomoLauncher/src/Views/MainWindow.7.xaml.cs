@@ -470,6 +470,7 @@ public partial class MainWindow : FluentWindow
         try
         {
             KillCountdown.Text = FormatMmSs(_killSecondsLeft);
+            KillLabel.Text = Loc.T("Main_KillTimerLabel");
             var asPair = _config?.RemoteDesktopSafeMode == true;
             var vis = asPair ? Visibility.Visible : Visibility.Collapsed;
             // Height is recalculated only when the countdown's visibility actually changes.
@@ -506,6 +507,7 @@ public partial class MainWindow : FluentWindow
 
         var menu = new System.Windows.Forms.ContextMenuStrip();
         menu.Items.Add(Loc.T("Main_TrayOpen"), null, (s, e) => ShowFromTray());
+        menu.Items.Add(Loc.T("Main_TrayConnectAll"), null, (s, e) => OnCheck(s, null));
         // "-" becomes a separator in a ToolStrip menu.
         menu.Items.Add("-");
         menu.Items.Add(Loc.T("Main_TrayExit"), null, (s, e) => RealExit());

@@ -32,6 +32,8 @@ namespace MihomoLauncher.Views
                     ResultRoot.Visibility = Visibility.Collapsed;
                     break;
                 case UiState.Idle:
+                case UiState.Intro:
+                case UiState.NotChecked:
                     ConnectingOverlay.Visibility = Visibility.Collapsed;
                     ResultRoot.Visibility = Visibility.Visible;
                     // The "press connect" banner is shown only once the engine is ready.
@@ -47,6 +49,8 @@ namespace MihomoLauncher.Views
                     StatusFoot.Text = "";
                     break;
                 case UiState.Done:
+                case UiState.SomeFailing:
+                case UiState.FailoverOk:
                     ConnectingOverlay.Visibility = Visibility.Collapsed;
                     ResultRoot.Visibility = Visibility.Visible;
                     StatusFoot.Text = "";
@@ -74,6 +78,8 @@ namespace MihomoLauncher.Views
 
         private void SetBanner(Brush bg, Brush border, Brush fg, string text)
         {
+            TopBanner.Background = bg;
+            TopBanner.BorderBrush = border;
             BannerText.Foreground = fg;
             BannerText.Text = text;
             RenderStats();

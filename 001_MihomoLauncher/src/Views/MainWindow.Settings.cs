@@ -131,8 +131,7 @@ public partial class MainWindow : Ui.FluentWindow
                 // A negative percent switches the bar to indeterminate while the process closes.
                 SetUpdateDetail(Loc.T("Main_ClosingForUpdate"));
                 SetUpdatePercent(-1);
-                _allowClose = true;
-                System.Windows.Application.Current.Shutdown();
+                ShutdownForUpdate();
                 return;
             }
             HideUpdateProgress();
@@ -529,23 +528,24 @@ public partial class MainWindow : Ui.FluentWindow
         }
 
         // Заголовок: иконка, подпись и кнопки инструментов.
-        IcoLang = new Ui.SymbolIcon();
+        IcoLang = new Ui.SymbolIcon { Symbol = (Ui.SymbolRegular)0xF2B7 };
         LangCode = new Wc.TextBlock { VerticalAlignment = VerticalAlignment.Center };
         BtnLang = ToolButton(new Wc.StackPanel { Orientation = Wc.Orientation.Horizontal, Children = { IcoLang, LangCode } }, OnToggleLanguage);
-        IcoWebsite = new Ui.SymbolIcon();
+        IcoWebsite = new Ui.SymbolIcon { Symbol = (Ui.SymbolRegular)0xE774 };
         BtnWebsite = ToolButton(IcoWebsite, OnOpenWebsite);
-        IcoLog = new Ui.SymbolIcon();
+        IcoLog = new Ui.SymbolIcon { Symbol = (Ui.SymbolRegular)0xE8A5 };
         BtnLog = ToolButton(IcoLog, OnOpenLog);
-        IcoSettings = new Ui.SymbolIcon();
+        IcoSettings = new Ui.SymbolIcon { Symbol = (Ui.SymbolRegular)0xE713 };
         BtnSettings = ToolButton(IcoSettings, OnOpenSettings);
-        IcoExit = new Ui.SymbolIcon();
+        IcoExit = new Ui.SymbolIcon { Symbol = (Ui.SymbolRegular)0xE7E8 };
         BtnExitApp = ToolButton(IcoExit, OnExitApp);
         TitleTools = new Wc.WrapPanel { Children = { BtnLang, BtnWebsite, BtnLog, BtnSettings, BtnExitApp } };
         ImgCaptionIcon = new Wc.Image { VerticalAlignment = VerticalAlignment.Center };
         TxtCaption = new Wc.TextBlock { VerticalAlignment = VerticalAlignment.Center };
         TitleBarMain = new Ui.TitleBar
         {
-            Header = new Wc.StackPanel { Orientation = Wc.Orientation.Horizontal, Children = { ImgCaptionIcon, TxtCaption, TitleTools } }
+            Header = new Wc.StackPanel { Orientation = Wc.Orientation.Horizontal, Children = { ImgCaptionIcon, TxtCaption } },
+            TrailingContent = TitleTools
         };
 
         // Верхние кнопки и таймер отключения.
@@ -553,14 +553,21 @@ public partial class MainWindow : Ui.FluentWindow
         BtnVpnMatrix = ToolButton(null, OnOpenVpnMatrix);
         BtnVpnList = ToolButton(null, OnOpenVpnList);
         BtnRulesList = ToolButton(null, OnOpenRulesList);
-        IcoDns = new Ui.SymbolIcon();
-        BtnDns = ToolButton(IcoDns, OnOpenDns);
+        IcoDns = new Ui.SymbolIcon { Symbol = (Ui.SymbolRegular)0xE968 };
+        // The DNS glyph is the button's Icon, so it stays beside the "DNS" label and keeps its colour.
+        BtnDns = ToolButton(null, OnOpenDns);
+        BtnDns.Icon = IcoDns;
+        // Icons-only mode drops the labels; these glyphs are what is left.
+        BtnDisconnect.Icon = new Ui.SymbolIcon { Symbol = (Ui.SymbolRegular)0xE8CD };
+        BtnVpnMatrix.Icon = new Ui.SymbolIcon { Symbol = (Ui.SymbolRegular)0xE80A };
+        BtnVpnList.Icon = new Ui.SymbolIcon { Symbol = (Ui.SymbolRegular)0xE72E };
+        BtnRulesList.Icon = new Ui.SymbolIcon { Symbol = (Ui.SymbolRegular)0xE71D };
         SwitchSafeMode = new Ui.ToggleSwitch();
         SwitchSafeMode.Checked += OnSafeModeToggle;
         SwitchSafeMode.Unchecked += OnSafeModeToggle;
         KillCountdown = new Wc.TextBlock { VerticalAlignment = VerticalAlignment.Center };
         KillLabel = new Wc.TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        KillHelpHit = new Wc.Border();
+        KillHelpHit = new Wc.Border { Cursor = System.Windows.Input.Cursors.Hand, Padding = new Thickness(6, 0, 6, 0), Child = new Wc.TextBlock { Text = "?", VerticalAlignment = VerticalAlignment.Center } };
         KillHelpHit.MouseLeftButtonUp += OnKillTimerHelp;
         KillTimerBox = new Wc.Border
         {
@@ -575,20 +582,29 @@ public partial class MainWindow : Ui.FluentWindow
         };
 
         // Плитки, статистика, баннер и подвал.
-        TilesPanel = new Wc.ItemsControl();
+        TilesPanel = new Wc.ItemsControl { ItemsPanel = new Wc.ItemsPanelTemplate(new FrameworkElementFactory(typeof(Wc.WrapPanel))) };
         TabsPanel = new Wc.WrapPanel();
         TilesArea = new Wc.StackPanel { Children = { TilesPanel, TabsPanel } };
         StatsLines = new Wc.StackPanel();
         StatsStrip = new Wc.Border { Child = StatsLines };
         StatsStrip.MouseLeftButtonUp += OnStatsClick;
         BannerText = new Wc.TextBlock { TextWrapping = TextWrapping.Wrap };
-        TopBanner = new Wc.Border { Child = BannerText };
+        TopBanner = new Wc.Border { Child = BannerText, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6), Padding = new Thickness(10, 6, 10, 6) };
         StatusFoot = new Wc.TextBlock();
         StatsPing = new Wc.WrapPanel();
         StatsBlocksRow = new Wc.Grid();
         StatsCounters = new Wc.TextBlock();
         StatsTicker = new Wc.TextBlock();
         StatsNics = new Wc.WrapPanel();
+        StatsBlocksRow.ColumnDefinitions.Add(new Wc.ColumnDefinition { Width = GridLength.Auto });
+        StatsBlocksRow.ColumnDefinitions.Add(new Wc.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        StatsTicker.TextTrimming = TextTrimming.CharacterEllipsis;
+        StatsTicker.Margin = new Thickness(6, 0, 0, 0);
+        Wc.Grid.SetColumn(StatsTicker, 1);
+        StatsBlocksRow.Children.Add(StatsCounters);
+        StatsBlocksRow.Children.Add(StatsTicker);
+        foreach (var line in new FrameworkElement[] { TopBanner, StatusFoot, StatsPing, StatsBlocksRow, StatsNics })
+            StatsLines.Children.Add(line);
         BodyTools = new Wc.ContentControl();
         ResultRoot = new Wc.Grid
         {
@@ -598,8 +614,7 @@ public partial class MainWindow : Ui.FluentWindow
                 {
                     Children =
                     {
-                        BodyTools, TopButtons, TilesArea, StatsStrip, TopBanner, StatusFoot,
-                        StatsPing, StatsBlocksRow, StatsCounters, StatsTicker, StatsNics
+                        BodyTools, TopButtons, TilesArea, StatsStrip
                     }
                 }
             }
