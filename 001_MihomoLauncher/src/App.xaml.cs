@@ -56,7 +56,7 @@ namespace MihomoLauncher
                 switch (_mode)
                 {
                     case LaunchMode.ApplyUpdate:
-                        new UpdaterWindow(UpdateApplier.Parse(e.Args)).Show();
+                        ShowAlone(new UpdaterWindow(UpdateApplier.Parse(e.Args)));
                         break;
                     case LaunchMode.Uninstall:
                         // Uninstalling is as protected as any other change of the rules.
@@ -66,7 +66,7 @@ namespace MihomoLauncher
                             unlock.ShowDialog();
                             if (!unlock.Opened) { Shutdown(); return; }
                         }
-                        new UninstallWindow().Show();
+                        ShowAlone(new UninstallWindow());
                         break;
                     default:
                         // The Run entry follows the exe if the folder moved; only the launcher in
@@ -98,6 +98,13 @@ namespace MihomoLauncher
                 try { _showSignal?.Dispose(); _instance.Dispose(); } catch { }
             }
             base.OnExit(e);
+        }
+
+        // The updater and the uninstaller are the whole app: closing the window ends it.
+        private void ShowAlone(Window w)
+        {
+            w.Closed += (s, e) => Shutdown();
+            w.Show();
         }
 
         // The first launcher owns the name; a later one wakes it to show its window and leaves.

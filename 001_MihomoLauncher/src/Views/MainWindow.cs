@@ -87,7 +87,8 @@ namespace MihomoLauncher.Views
         private bool _inSizeMove;
         private bool _sizeColsChanged;
         private double _sizeFixedH;
-        private bool _topIconsOnly;
+        // Starts true, so the first fit of a wide window flips it and puts the labels on.
+        private bool _topIconsOnly = true;
         private bool _toolsInBody;
         private double _topRowFull;
         private Tuple<System.Windows.Controls.Button, string, string>[] _topLabels;
