@@ -197,7 +197,7 @@ public partial class MainWindow
     /// вместе с прокруткой, чтобы полоски шли под строками. Пустой список — без полосок.</summary>
     private static void WhoStripes(StackPanel fill, ScrollViewer sv, double extentHeight, int shown)
     {
-        fill.Visibility = shown > 0 && extentHeight >= 0 ? Visibility.Visible : Visibility.Collapsed;
+        fill.Visibility = shown > 0 ? Visibility.Visible : Visibility.Collapsed;
         fill.Margin = new Thickness(0, -(sv.VerticalOffset % (2 * WhoRowH)), 0, 0);
         for (var i = 0; i < fill.Children.Count; i++)
             ((Border)fill.Children[i]).Background = i % 2 == 1 ? WhoStripe : Brushes.Transparent;
