@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using System.Threading;
 using MihomoLauncher.Services;
 using Xunit;
@@ -44,6 +45,49 @@ namespace MihomoLauncher.Tests
             var d = UpdateApplier.Parse(new[] { "--apply-update", "x", _root, " " });
             Assert.Equal(0, d.OldPid);
             Assert.StartsWith(AppContext.BaseDirectory.TrimEnd('\\', '/'), d.SrcRoot);
+        }
+
+        [Fact]
+        public void TheRunnerCommandLineParsesBackToTheInstallRootAndTheNewBuild()
+        {
+            // The arguments as UpdateService.StartAppUpdateAsync writes them for the runner copy.
+            string line = "--apply-update " + 77 + " \"" + VersionInfo.InstallRoot + "\" \"" + _src + "\"";
+
+            var o = UpdateApplier.Parse(SplitLikeWindows(line));
+
+            Assert.Equal((77, Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory), _src), (o.OldPid, o.InstallRoot, o.SrcRoot));
+        }
+
+        // Windows' rules: 2n backslashes before a quote give n and the quote toggles quoting;
+        // 2n+1 give n and a literal quote; other backslashes stay as they are.
+        private static string[] SplitLikeWindows(string line)
+        {
+            var args = new List<string>();
+            var cur = new StringBuilder();
+            bool quoted = false, any = false;
+            for (int i = 0; i < line.Length; i++)
+            {
+                int slashes = 0;
+                while (i < line.Length && line[i] == '\\') { slashes++; i++; }
+                if (i < line.Length && line[i] == '"')
+                {
+                    cur.Append('\\', slashes / 2);
+                    if (slashes % 2 == 1) cur.Append('"'); else quoted = !quoted;
+                    any = true;
+                    continue;
+                }
+                cur.Append('\\', slashes);
+                if (i == line.Length) break;
+                if (line[i] == ' ' && !quoted)
+                {
+                    if (cur.Length > 0 || any) args.Add(cur.ToString());
+                    cur.Clear();
+                    any = false;
+                }
+                else cur.Append(line[i]);
+            }
+            if (cur.Length > 0 || any) args.Add(cur.ToString());
+            return args.ToArray();
         }
 
         [Fact]

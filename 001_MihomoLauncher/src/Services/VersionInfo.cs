@@ -16,8 +16,8 @@ namespace MihomoLauncher.Services
         private const string LauncherExeAlt = "MihomoLauncher.exe";
         private static readonly object Gate = new object();
 
-        /// <summary>Ends with a directory separator.</summary>
-        public static string InstallRoot => AppContext.BaseDirectory;
+        /// <summary>The exe's folder without a trailing separator, so a quoted "root" stays one argument.</summary>
+        public static string InstallRoot => Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
         public static string DataUserDir => Path.Combine(InstallRoot, "DataUser");
 
         public static string AppVersion => typeof(VersionInfo).Assembly.GetName().Version?.ToString(3) ?? "";
