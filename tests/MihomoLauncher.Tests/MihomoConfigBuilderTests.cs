@@ -65,5 +65,27 @@ namespace MihomoLauncher.Tests
                 "  - MATCH,vpn_A",
             }, ruleLines.Skip(1));
         }
+
+        [Fact]
+        public void TheArmedConfigRejectsBlockingAndKillSwitchRulesAndSendsTheRestDirect()
+        {
+            RuleProgram Exe(string name) => new RuleProgram { Path = Path.Combine(_dir, name) };
+            var ads = new AppEntry { Name = "Ads", Block = true, AutoConnect = true, Sites = { new RuleSite { Url = "https://ads.example" } } };
+            var paused = new AppEntry { Name = "Paused", Block = true, Programs = { Exe("paused.exe") } };
+            var game = new AppEntry { Name = "Game", RequiresVpn = true, KillSwitch = true, Programs = { Exe("game.exe") } };
+            var mail = new AppEntry { Name = "Mail", RequiresVpn = true, Sites = { new RuleSite { Url = "https://mail.example" } } };
+            var cfg = new AppConfig { MihomoWorkDir = _dir, Apps = { new AppEntry { Name = "All", IsAllTraffic = true }, ads, paused, game, mail } };
+
+            var ruleLines = Section(MihomoConfigBuilder.BuildArmed(cfg), "rules:");
+
+            // A block rule switched off and a rule without a kill switch are not rejected; MATCH comes last.
+            Assert.Equal(new List<string>
+            {
+                "  - DOMAIN-SUFFIX,ads.example,REJECT",
+                "  - DOMAIN-SUFFIX,mail.example,DIRECT",
+                "  - PROCESS-NAME,game.exe,REJECT",
+                "  - MATCH,DIRECT",
+            }, ruleLines.Skip(1));
+        }
     }
 }

@@ -17,7 +17,7 @@ namespace MihomoLauncher.Services
         public static void Set(string slotId, bool up)
         {
             if (string.IsNullOrEmpty(slotId)) return;
-            lock (States) States[slotId] = (up, DateTime.UtcNow);
+            lock (States) States[slotId] = (up, DateTime.Now);
         }
 
         public static SlotState Get(string slotId)
@@ -26,7 +26,7 @@ namespace MihomoLauncher.Services
                 return slotId != null && States.TryGetValue(slotId, out var s) ? (s.Up ? SlotState.Alive : SlotState.Dead) : SlotState.Unknown;
         }
 
-        /// <summary>UTC time of the last check; null when never checked.</summary>
+        /// <summary>Local time of the last check; null when never checked.</summary>
         public static DateTime? CheckedAt(string slotId)
         {
             lock (States)

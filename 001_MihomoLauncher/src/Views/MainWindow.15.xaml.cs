@@ -34,7 +34,7 @@ public partial class MainWindow : FluentWindow
         if (vpnApps.Count == 0) { await ArmKillSwitchAsync(ct).ConfigureAwait(true); SetState(UiState.Done); return; }
         // No probing is needed when every VPN app already works and none is forced. The current
         // routes are reapplied, or the kill switch is armed if nothing is assigned.
-        if (!vpnApps.Any(a => !_workingApps.Contains(a.Id) || a.ForceVpn))
+        if (!vpnApps.Any(a => a.AutoConnect && (!_workingApps.Contains(a.Id) || a.ForceVpn)))
         {
             if (_assignment.Count == 0) await ArmKillSwitchAsync(ct).ConfigureAwait(true);
             else ApplyFinalConfig(CurrentAssignedProxies());
@@ -62,7 +62,7 @@ public partial class MainWindow : FluentWindow
         if (ct.IsCancellationRequested) { SetState(UiState.Idle); return; }
 
         slots = LiveFirst(slots);
-        var unconnected = vpnApps.Where(a => !_workingApps.Contains(a.Id) || a.ForceVpn).ToList();
+        var unconnected = vpnApps.Where(a => a.AutoConnect && (!_workingApps.Contains(a.Id) || a.ForceVpn)).ToList();
         var assigned = CurrentAssignedProxies();
         string launcherPname = LauncherProcessName();
         var enabledSlotIds = new HashSet<string>(slots.Select(s => s.Id));
@@ -111,7 +111,8 @@ public partial class MainWindow : FluentWindow
                 _parsedProxy[parsed.ProxyName] = parsed;
 
                 // Only apps that have not yet tried this slot in the current pass take part.
-                var nicGroup = unconnected.Where(a => !tried.TryGetValue(a.Id, out var ts) || !ts.Contains(slot.Id)).ToList();
+                var nicGroup = unconnected.Where(a => !(a.DisabledVpnSlotIds?.Contains(slot.Id) ?? false)
+                    && (!tried.TryGetValue(a.Id, out var ts) || !ts.Contains(slot.Id))).ToList();
                 if (nicGroup.Count == 0) continue;
                 // These apps are marked before the reload and node wait, so a failure there still
                 // counts as tried.

@@ -32,8 +32,6 @@ namespace MihomoLauncher.Views
                     ResultRoot.Visibility = Visibility.Collapsed;
                     break;
                 case UiState.Idle:
-                case UiState.Intro:
-                case UiState.NotChecked:
                     ConnectingOverlay.Visibility = Visibility.Collapsed;
                     ResultRoot.Visibility = Visibility.Visible;
                     // The "press connect" banner is shown only once the engine is ready.
@@ -49,8 +47,6 @@ namespace MihomoLauncher.Views
                     StatusFoot.Text = "";
                     break;
                 case UiState.Done:
-                case UiState.SomeFailing:
-                case UiState.FailoverOk:
                     ConnectingOverlay.Visibility = Visibility.Collapsed;
                     ResultRoot.Visibility = Visibility.Visible;
                     StatusFoot.Text = "";
