@@ -17,7 +17,8 @@ namespace MihomoLauncher.Services
         private static readonly TimeSpan RefreshEvery = TimeSpan.FromDays(7);
 
         /// <summary>
-        /// The list's entries as "TYPE,value" lines: classical entries as they are, domain-set
+        /// The list's entries as "TYPE,value" lines: classical entries without their options
+        /// (no-resolve and the like; a logical rule keeps its whole "((…),(…))"), domain-set
         /// entries ("+.x", ".x", "x") and bare networks turned into DOMAIN-SUFFIX, DOMAIN, IP-CIDR.
         /// </summary>
         public static async Task<List<string>> FetchRuleItemsAsync(string url)
@@ -38,7 +39,8 @@ namespace MihomoLauncher.Services
                 line = line.Trim('\'', '"');
                 if (line.Length == 0) continue;
                 string item;
-                if (line.IndexOf(',') > 0) item = line;
+                string[] f = line.Split(',');
+                if (line.IndexOf(',') > 0) item = f[1].TrimStart().StartsWith("(") ? line : f[0].Trim() + "," + f[1].Trim();
                 else if (line.StartsWith("+.") || line.StartsWith(".")) item = "DOMAIN-SUFFIX," + line.TrimStart('+').TrimStart('.');
                 else if (line.IndexOf('/') > 0 && IPAddress.TryParse(line.Substring(0, line.IndexOf('/')), out var ip))
                     item = (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 ? "IP-CIDR6," : "IP-CIDR,") + line;

@@ -348,7 +348,7 @@ namespace MihomoLauncher.Services
 
             string[] q = h.Split('.');
             if (q.Length == 4 &&
-                (q[0] == "192" && q[1] == "168" || q[0] == "10" || q[0] == "172"))
+                (q[0] == "192" && q[1] == "168" || q[0] == "10" || q[0] == "172" && int.TryParse(q[1], out int b) && b >= 16 && b <= 31))
                 e.Provider = Loc.T("Dns_ProviderLan");
         }
 

@@ -23,7 +23,7 @@ namespace MihomoLauncher.Services
             int? code = Run(exePath, "-t -d " + Quote(testDir) + " -f " + Quote(configPath), 30000, out string output);
             if (code == null) return null;
             if (code == 0) return true;
-            why = LastLine(output);
+            why = ReasonOf(output);
             return false;
         }
 
@@ -65,13 +65,17 @@ namespace MihomoLauncher.Services
             catch { return null; }
         }
 
-        // The engine ends a failed check with the reason; its log lines carry msg="…".
-        private static string LastLine(string output)
+        // The engine prints the reason as a log line (level=error msg="…") and then a closing
+        // "… test failed" line: the message of the last msg= line, else the last line.
+        private static string ReasonOf(string output)
         {
             var lines = (output ?? "").Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            string last = lines.Length > 0 ? lines[lines.Length - 1].Trim() : "";
-            var m = Regex.Match(last, "msg=\"(.*)\"");
-            return m.Success ? m.Groups[1].Value : last;
+            for (int i = lines.Length - 1; i >= 0; i--)
+            {
+                var m = Regex.Match(lines[i], "msg=\"(.*)\"");
+                if (m.Success) return m.Groups[1].Value;
+            }
+            return lines.Length > 0 ? lines[lines.Length - 1].Trim() : "";
         }
 
         // Trailing backslashes are doubled so they don't escape the closing quote.

@@ -499,7 +499,7 @@ namespace MihomoLauncher.Views {
             // the token check before the final write drops its answer.
             CancelLive();
             RouteExplainer.Result r;
-            try { r = RouteExplainer.Explain(_cfg, q); }
+            try { r = RouteExplainer.Explain(CurrentConfig, q); }
             catch (Exception ex) {
                 Log.Error("route-explain", ex);
                 // A failure in the explainer is logged, and its message is shown in place of the
@@ -528,7 +528,7 @@ namespace MihomoLauncher.Views {
             try {
                 // ConfigureAwait(true) brings the continuation back to the UI thread, which the
                 // writes to TxtExplain below require.
-                var a = (await DirectDns.QueryAsync(_cfg, server, new[] { r.Host }, cts.Token).ConfigureAwait(true))
+                var a = (await DirectDns.QueryAsync(CurrentConfig, server, new[] { r.Host }, cts.Token).ConfigureAwait(true))
                     .FirstOrDefault();
                 // No answer for the host counts as a failure, and its error, if any, is shortened.
                 if (a == null || !a.Ok) tail = Loc.T("Log_LiveFail", who, DirectDns.Shorten(a?.Error));
