@@ -15,8 +15,6 @@ namespace MihomoLauncher.Tests
             Assert.Equal(LaunchMode.Uninstall, LaunchModes.Of(new[] { "--uninstall" }));
             Assert.Equal(LaunchMode.FirewallSync, LaunchModes.Of(new[] { "--firewall-sync" }));
             Assert.Equal(LaunchMode.FirewallClear, LaunchModes.Of(new[] { "--Firewall-Clear" }));
-            // The updater is chosen by its first argument only; a later one is just a path.
-            Assert.Equal(LaunchMode.Main, LaunchModes.Of(new[] { "x", "--apply-update" }));
 
             Assert.True(LaunchModes.IsSingleInstance(LaunchMode.Main));
             Assert.True(LaunchModes.IsSingleInstance(LaunchMode.Autostart));

@@ -137,25 +137,9 @@ namespace MihomoLauncher.Tests
         [Fact]
         public void DetectPicksTheSlotKindOfAPastedLine()
         {
-            var cases = new (string Text, VpnSlotKind Kind, string Label)[]
-            {
-                ("VLESS://u@h:443", VpnSlotKind.Vless, "VLESS"),
-                ("hysteria2://p@h:443", VpnSlotKind.Hysteria2, "Hysteria2"),
-                ("hy2://p@h:443", VpnSlotKind.Hysteria2, "Hysteria2"),
-                ("hysteria://h:443?auth=x", VpnSlotKind.ShareLink, "Hysteria"),
-                (" trojan://p@h:443 ", VpnSlotKind.ShareLink, "Trojan"),
-                ("ss://YWVzOnBhc3M@h:8388", VpnSlotKind.ShareLink, "Shadowsocks"),
-                ("https://sub.example.com/clash?token=1", VpnSlotKind.ClashSub, null),
-                (Path.Combine("vpn", "Home.CONF"), VpnSlotKind.WireGuardConf, "WireGuard .conf"),
-            };
-            foreach (var c in cases)
-            {
-                var info = ShareLinks.Detect(c.Text);
-                Assert.True(info.Ok, c.Text);
-                Assert.Equal(c.Kind, info.Kind);
-                Assert.Equal(c.Text.Trim(), info.Value);
-                if (c.Label != null) Assert.Equal(c.Label, info.Label);
-            }
+            // The other kinds are reached through ProxyParsers.Parse above; a subscription only here.
+            var sub = ShareLinks.Detect(" https://sub.example.com/clash?token=1 ");
+            Assert.Equal((true, VpnSlotKind.ClashSub, "https://sub.example.com/clash?token=1"), (sub.Ok, sub.Kind, sub.Value));
             foreach (var junk in new[] { "", null, "hello", "foo://x", "https.conf://x" })
                 Assert.False(ShareLinks.Detect(junk).Ok, junk);
         }

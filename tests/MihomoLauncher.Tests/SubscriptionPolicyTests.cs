@@ -170,6 +170,24 @@ rules:
         }
 
         [Fact]
+        public void FindLooksForAHostAnIpOrTextInTheSubscriptionsLists()
+        {
+            var p = Load("sub", Body);
+            File.WriteAllLines(Path.Combine(_dir, "providers", "rules", "sub__ads.txt"), new[]
+                { "# ads", "DOMAIN-SUFFIX,tracker.example", "IP-CIDR,203.0.113.0/24,no-resolve", "DOMAIN-KEYWORD,adserv" });
+            var ads = SubscriptionPolicy.ReadEntries(_cfg, p.Rows[0]);
+            var corp = SubscriptionPolicy.ReadEntries(_cfg, p.Rows[1]);
+
+            var host = SubSearch.Find(ads, SubSearch.Parse("https://cdn.tracker.example/x.js"));
+            Assert.Equal((1, "DOMAIN-SUFFIX,tracker.example"), (host.Count, host.Catch));
+            Assert.Equal("IP-CIDR,203.0.113.0/24,no-resolve", SubSearch.Find(ads, SubSearch.Parse("203.0.113.9")).Catch);
+            var text = SubSearch.Find(ads, SubSearch.Parse("adserv"));
+            Assert.Equal((1, null, "DOMAIN-KEYWORD,adserv"), (text.Count, text.Catch, text.Example));
+            Assert.Equal("+.corp.example", SubSearch.Find(corp, SubSearch.Parse("mail.corp.example")).Catch);
+            Assert.Equal(0, SubSearch.Find(corp, SubSearch.Parse("corp.example.org")).Count);
+        }
+
+        [Fact]
         public async Task ASubscriptionWithoutRulesOrInAForeignFormatGivesNoPolicy()
         {
             Assert.Null(Load("plain", "proxies:\n  - {name: n1, type: ss, server: 192.0.2.1, port: 1}\n"));

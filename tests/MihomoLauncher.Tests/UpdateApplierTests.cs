@@ -48,6 +48,18 @@ namespace MihomoLauncher.Tests
         }
 
         [Fact]
+        public void AnUpdateIsOfferedOnlyForANewerManifestVersion()
+        {
+            var m = VersionInfo.ParseManifest("{\"version\": \" v1.2.10 \", \"notes\": \"x\"}");
+            Assert.Equal("v1.2.10", m.AppVersion);
+            Assert.Null(VersionInfo.ParseManifest("{\"notes\": \"no version\"}"));
+            Assert.True(VersionInfo.IsNewer(m.AppVersion, "1.2.9"));
+            Assert.False(VersionInfo.IsNewer(m.AppVersion, "1.2.10"));
+            Assert.False(VersionInfo.IsNewer(m.AppVersion, "1.3"));
+            Assert.True(VersionInfo.IsNewer("1.0", ""));
+        }
+
+        [Fact]
         public void TheRunnerCommandLineParsesBackToTheInstallRootAndTheNewBuild()
         {
             // The arguments as UpdateService.StartAppUpdateAsync writes them for the runner copy.

@@ -16,7 +16,6 @@ namespace MihomoLauncher.Services
             public DateTime AppLastCheck;
             public DateTime EngineLastCheck;
             public DateTime TemplatesLastCheck;
-            public DateTime GeoLastCheck;
         }
 
         public const int AppPeriodDays = 1;
@@ -38,7 +37,6 @@ namespace MihomoLauncher.Services
                     AppLastCheck = TimeOf(map, "app"),
                     EngineLastCheck = TimeOf(map, "engine"),
                     TemplatesLastCheck = TimeOf(map, "templates"),
-                    GeoLastCheck = TimeOf(map, "geo"),
                 };
             }
         }

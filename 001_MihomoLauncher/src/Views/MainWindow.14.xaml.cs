@@ -202,7 +202,7 @@ public partial class MainWindow
 
                 // A variant the user pinned for a force-connect app is taken as the answer without probing the app.
                 bool works;
-                // Only the pinned slot counts, and only while ForceConnect is on. Any other slot
+                // Only the pinned slot counts, and only while ForceVpn is on. Any other slot
                 // is probed.
                 if (forcedId == slot.Id && entry.ForceVpn)
                 {
