@@ -6,12 +6,12 @@ using System.Threading.Tasks;
 
 namespace MihomoLauncher.Tests
 {
-    /// <summary>A web server on 127.0.0.1 at a free port: Reply answers each request by its raw URL.</summary>
+    /// <summary>A web server on 127.0.0.1 at a free port: Reply answers each request.</summary>
     internal sealed class LocalHttp : IDisposable
     {
         private readonly HttpListener _http = new HttpListener();
         public readonly string Url;
-        public Func<string, (int Status, string Body)> Reply = url => (404, "");
+        public Func<HttpListenerRequest, (int Status, string Body)> Reply = request => (404, "");
 
         public LocalHttp()
         {
@@ -26,14 +26,14 @@ namespace MihomoLauncher.Tests
                     try { c = await _http.GetContextAsync(); } catch { return; }
                     try
                     {
-                        var (status, body) = Reply(c.Request.RawUrl);
+                        var (status, body) = Reply(c.Request);
                         c.Response.StatusCode = status;
                         if (status / 100 == 3) c.Response.RedirectLocation = Url;
                         var bytes = Encoding.UTF8.GetBytes(body);
                         c.Response.OutputStream.Write(bytes, 0, bytes.Length);
                         c.Response.Close();
                     }
-                    catch { }
+                    catch { }   // a request the client cancelled
                 }
             });
         }

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading.Tasks;
 using MihomoLauncher.Models;
 using MihomoLauncher.Services;
@@ -16,45 +13,26 @@ namespace MihomoLauncher.Tests
     public class MihomoControllerTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "ml-ctl-" + Guid.NewGuid().ToString("N"));
-        private readonly HttpListener _http = new HttpListener();
+        private readonly LocalHttp _http = new LocalHttp();
         private readonly List<string> _seen = new List<string>();   // "METHOD url body"
         private readonly AppConfig _cfg;
         private Func<string, string, (int, string)> _reply = (method, url) => (404, "");
 
         public MihomoControllerTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _cfg = new AppConfig { MihomoApiAddr = "127.0.0.1:" + port, MihomoSecret = "s3cret", MihomoWorkDir = _dir };
-            _http.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            _http.Start();
-            Task.Run(async () =>
+            _cfg = new AppConfig { MihomoApiAddr = new Uri(_http.Url).Authority, MihomoSecret = "s3cret", MihomoWorkDir = _dir };
+            _http.Reply = request =>
             {
-                while (true)
-                {
-                    HttpListenerContext c;
-                    try { c = await _http.GetContextAsync(); } catch { return; }
-                    try
-                    {
-                        string body = new StreamReader(c.Request.InputStream).ReadToEnd();
-                        lock (_seen) _seen.Add(c.Request.HttpMethod + " " + c.Request.RawUrl + " " + body);
-                        var (status, text) = c.Request.Headers["Authorization"] == "Bearer s3cret"
-                            ? _reply(c.Request.HttpMethod, c.Request.RawUrl) : (401, "{\"message\":\"Unauthorized\"}");
-                        c.Response.StatusCode = status;
-                        var bytes = Encoding.UTF8.GetBytes(text);
-                        c.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                        c.Response.Close();
-                    }
-                    catch { }   // a probe the controller cancelled
-                }
-            });
+                string body = new StreamReader(request.InputStream).ReadToEnd();
+                lock (_seen) _seen.Add(request.HttpMethod + " " + request.RawUrl + " " + body);
+                return request.Headers["Authorization"] == "Bearer s3cret"
+                    ? _reply(request.HttpMethod, request.RawUrl) : (401, "{\"message\":\"Unauthorized\"}");
+            };
         }
 
         public void Dispose()
         {
-            _http.Close();
+            _http.Dispose();
             if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
         }
 

@@ -25,7 +25,7 @@ namespace MihomoLauncher.Tests
         [Fact]
         public async Task ASitesRuleListIsFetchedAndEachEntryRoutedWithTheRule()
         {
-            _http.Reply = url => url == "/video.yaml"
+            _http.Reply = request => request.RawUrl == "/video.yaml"
                 ? (200, "payload:\n  - 'cdn.example.net'\n  - '+.example-cdn.org'\n  - '198.51.100.0/24'\n" +
                         "  - IP-CIDR,203.0.113.0/24,no-resolve\n  - IP-CIDR6,2001:db8::/32,no-resolve\n")
                 : (404, "");

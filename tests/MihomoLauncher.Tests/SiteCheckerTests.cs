@@ -10,7 +10,7 @@ namespace MihomoLauncher.Tests
         [Fact]
         public async Task ASiteIsUpOnA2xxOr3xxAnswerAndDownOnAnErrorOrNoAnswer()
         {
-            using var http = new LocalHttp { Reply = url => url == "/ok" ? (204, "") : url == "/moved" ? (302, "") : (403, "region wall") };
+            using var http = new LocalHttp { Reply = request => request.RawUrl == "/ok" ? (204, "") : request.RawUrl == "/moved" ? (302, "") : (403, "region wall") };
             Task<SiteProbeResult> Probe(string url) => SiteChecker.ProbeAsync(url, 5, CancellationToken.None, null);
 
             var ok = await Probe(http.Url + "ok");
