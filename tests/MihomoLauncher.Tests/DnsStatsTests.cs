@@ -8,7 +8,11 @@ namespace MihomoLauncher.Tests
 {
     public class DnsStatsTests : IDisposable
     {
-        public DnsStatsTests() => File.Delete(DnsStats.FilePath);
+        public DnsStatsTests()
+        {
+            Directory.CreateDirectory(VersionInfo.DataUserDir);
+            File.Delete(DnsStats.FilePath);
+        }
 
         public void Dispose() => File.Delete(DnsStats.FilePath);
 
