@@ -17,12 +17,14 @@ namespace MihomoLauncher.Tests
         public void Dispose() => File.Delete(DnsStats.FilePath);
 
         // A restart: the launcher's assembly loaded afresh reads what the first one saved.
-        private static dynamic QueryAfterRestart(string tile)
+        private static Type Restart()
         {
             var alc = new AssemblyLoadContext("restart", true);
-            var stats = alc.LoadFromAssemblyPath(typeof(DnsStats).Assembly.Location).GetType(typeof(DnsStats).FullName);
-            return stats.GetMethod(nameof(DnsStats.Query)).Invoke(null, new object[] { 1, tile, null });
+            return alc.LoadFromAssemblyPath(typeof(DnsStats).Assembly.Location).GetType(typeof(DnsStats).FullName);
         }
+
+        private static dynamic QueryAfterRestart(string tile) =>
+            Restart().GetMethod(nameof(DnsStats.Query)).Invoke(null, new object[] { 1, tile, null });
 
         [Fact]
         public void AnswersAreCountedByTileAndSurviveARestart()
@@ -46,6 +48,27 @@ namespace MihomoLauncher.Tests
             var again = QueryAfterRestart("Bank");
             Assert.Equal((2, 1, 1), ((int)again.N, (int)again.Allowed, (int)again.Stub));
             Assert.Equal("bank.example", (string)again.Domains[0].Name);
+        }
+
+        [Fact]
+        public void AFileThatCannotBeReadAtStartIsReadLaterAndNotOverwritten()
+        {
+            // Each run of the launcher records one answer; the second finds the file locked at start.
+            var first = Restart();
+            var second = Restart();
+            void Call(Type stats, string name, params object[] args) => stats.GetMethod(name).Invoke(null, args);
+            void Answer(Type stats) => Call(stats, nameof(DnsStats.Record), "Bank", "bank.example", Enum.ToObject(stats.GetNestedType("Kind"), 0), "", "", "");
+            Answer(first);
+            Call(first, nameof(DnsStats.SaveAndWait));
+            using (new FileStream(DnsStats.FilePath, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Answer(second);
+                Call(second, nameof(DnsStats.SaveAndWait));
+            }
+            Call(second, nameof(DnsStats.Query), 1, "Bank", null);
+            Call(second, nameof(DnsStats.SaveAndWait));
+
+            Assert.Equal(2, (int)QueryAfterRestart("Bank").N);
         }
     }
 }

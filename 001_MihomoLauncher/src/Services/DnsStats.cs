@@ -299,8 +299,8 @@ namespace MihomoLauncher.Services
         static void EnsureLoaded()
         {
             if (_loaded) return;
-            // This is set before reading, so a failed load is not retried, and anything read
-            // before an exception stays.
+            // This is set before reading. A failed load clears it again, so the next call retries
+            // and Save does not replace the file meanwhile.
             _loaded = true;
             try
             {
@@ -331,7 +331,7 @@ namespace MihomoLauncher.Services
                 }
                 Trim(DateTime.Now);
             }
-            catch (Exception ex) { Log.Error("dns-stats-load", ex); }
+            catch (Exception ex) { _loaded = false; Log.Error("dns-stats-load", ex); }
         }
 
         public static void Save()
@@ -356,10 +356,12 @@ namespace MihomoLauncher.Services
             // The text is built on the calling thread. Only the disk write runs in the background,
             // so it works from this fixed copy rather than from Days.
             string text = sb.ToString(), path = FilePath;
+            Task prev = _lastWrite;
             _lastWrite = Task.Run(() =>
             {
                 try
                 {
+                    if (prev != null) prev.Wait();
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
                     // The data goes to a temporary file first, so an interrupted write leaves the
                     // previous file in place. File.Replace needs an existing target, hence Move on
