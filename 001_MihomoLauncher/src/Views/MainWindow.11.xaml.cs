@@ -39,7 +39,7 @@ public partial class MainWindow : FluentWindow
             // balanced.
             dc.PushClip(new RectangleGeometry(new Rect(0, 0, width, height)));
 
-            foreach (double mark in new[] { 0.1, 1, 10, 50, CaptionButtonsWidth })
+            foreach (double mark in new[] { 0.1, 1, 10, 50, 100 })
             {
                 // Rounding and adding half a pixel puts the 1 px line on a pixel centre so it
                 // renders sharp, not blurred across two rows.
