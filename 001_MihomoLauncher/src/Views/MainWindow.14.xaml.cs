@@ -229,8 +229,8 @@ public partial class MainWindow
         {
             _reconnectingId = null;
             // An app switched off while the hunt was cancelled gets the final layout applied and its open
-            // connections closed.
-            var stoppedWhileAirGapped = !entry.AutoConnect && ct.IsCancellationRequested;
+            // connections closed, unless disconnect-all has reset the check.
+            var stoppedWhileAirGapped = !entry.AutoConnect && ct.IsCancellationRequested && _hasChecked;
             if (stoppedWhileAirGapped)
             {
                 try { ApplyFinalConfig(CurrentAssignedProxies()); }
