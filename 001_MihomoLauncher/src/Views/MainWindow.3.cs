@@ -383,7 +383,7 @@ namespace MihomoLauncher.Views
             }
 
             SyncDnsButton();
-            SetState(UiState.Done);
+            SetState(_state == UiState.Checking ? UiState.Checking : _hasChecked ? UiState.Done : UiState.Idle);
             SyncFirewallSoon();
             MihomoLauncher.Services.EngineLogStore.Instance.RefreshRules(_config);
             RefreshEngineState();
@@ -458,44 +458,51 @@ namespace MihomoLauncher.Views
 
         private async void OpenRuleEditor(Models.AppEntry entry)
         {
-            if (entry == null) { return; }
-            if (!await LockPrompt.RequireAsync(this, _config).ConfigureAwait(true)) { return; }
-            // The index is looked up after the lock prompt. The result replaces the entry at that
-            // index, and -1 means the rule is gone.
-            int idx = _config.Apps.IndexOf(entry);
-            if (idx < 0) { return; }
-            string before = RoutingSignature(_config);
-            string beforeGlobal = GlobalRoutingSignature(_config);
-
-            var dlg = new EditRuleDialog(entry, _config.VpnSlots) { Owner = this };
-            if (dlg.ShowDialog() != true || dlg.Result == null) { return; }
-            _config.Apps[idx] = dlg.Result;
-            AppConfigStore.Save(_config);
-            MihomoLauncher.Services.EngineLogStore.Instance.RefreshRules(_config);
-            SyncFirewallSoon();
-            if (RoutingSignature(_config) != before) // CheckUrl / P / S / слоты приложения — среди сигнатуры
+            try
             {
-                if (!_hasChecked)
-                { try { await ArmKillSwitchAsync(CancellationToken.None).ConfigureAwait(true); } catch { } }
-                else if (GlobalRoutingSignature(_config) != beforeGlobal)
+                if (entry == null) { return; }
+                if (!await LockPrompt.RequireAsync(this, _config).ConfigureAwait(true)) { return; }
+                // The index is looked up after the lock prompt. The result replaces the entry at that
+                // index, and -1 means the rule is gone.
+                int idx = _config.Apps.IndexOf(entry);
+                if (idx < 0) { return; }
+                string before = RoutingSignature(_config);
+                string beforeGlobal = GlobalRoutingSignature(_config);
+
+                var dlg = new EditRuleDialog(entry, _config.VpnSlots) { Owner = this };
+                if (dlg.ShowDialog() != true || dlg.Result == null) { return; }
+                _config.Apps[idx] = dlg.Result;
+                AppConfigStore.Save(_config);
+                MihomoLauncher.Services.EngineLogStore.Instance.RefreshRules(_config);
+                SyncFirewallSoon();
+                if (RoutingSignature(_config) != before) // CheckUrl / P / S / слоты приложения — среди сигнатуры
                 {
-                    // Глобальные параметры (исполняемый Mihomo, API, секрет, слоты) — сбросить и перезапустить.
-                    _workingApps.Clear();
-                    _assignment.Clear();
-                    _proxySlot.Clear();
-                    _proxyGeo.Clear();
-                    VpnStatus.Clear();
-                    try { await ArmKillSwitchAsync(CancellationToken.None).ConfigureAwait(true); } catch { }
+                    if (!_hasChecked)
+                    { try { await ArmKillSwitchAsync(CancellationToken.None).ConfigureAwait(true); } catch { } }
+                    else if (GlobalRoutingSignature(_config) != beforeGlobal)
+                    {
+                        // Глобальные параметры (исполняемый Mihomo, API, секрет, слоты) — сбросить и перезапустить.
+                        _workingApps.Clear();
+                        _assignment.Clear();
+                        _proxySlot.Clear();
+                        _proxyGeo.Clear();
+                        VpnStatus.Clear();
+                        try { await ArmKillSwitchAsync(CancellationToken.None).ConfigureAwait(true); } catch { }
+                    }
+                    else
+                    {
+                        // Только эта правка: сбросить её проверку и переписать конфиг. Остальные приложения не трогаем.
+                        _assignment.Remove(entry.Id);
+                        _workingApps.Remove(entry.Id);
+                        ApplyFinalConfig(CurrentAssignedProxies());
+                    }
                 }
-                else
-                {
-                    // Только эта правка: сбросить её проверку и переписать конфиг. Остальные приложения не трогаем.
-                    _assignment.Remove(entry.Id);
-                    _workingApps.Remove(entry.Id);
-                    ApplyFinalConfig(CurrentAssignedProxies());
-                }
+                RebuildTiles();
             }
-            RebuildTiles();
+            catch (Exception ex)
+            {
+                MihomoLauncher.Services.Log.Error("rule-editor", ex);
+            }
         }
 
         private void StartBlock(Models.AppEntry entry)
