@@ -308,7 +308,7 @@ namespace MihomoLauncher.Views
         }
 
         /// <summary>
-        /// P0-issue-1: сравнение до/после правки настроек → затронутое применяется без рестарта,
+        /// Сравнение до/после правки настроек → затронутое применяется без рестарта,
         /// кроме случая, когда менялся сам движок.
         /// </summary>
         private async Task ApplyConfigChangeAsync(ConfigSnap before)
@@ -324,7 +324,7 @@ namespace MihomoLauncher.Views
             // refresh below runs in both cases.
             if (RoutingSignature(_config) != beforeRouting)
             {
-                // P0#1: изменились параметры движка (порт, путь, секрет) или проверок ещё не было
+                // Изменились параметры движка (порт, путь, секрет) или проверок ещё не было
                 if (EngineSignature(_config) != beforeEngine || !_hasChecked)
                 {
                     // Результаты проверки всех прокси сбрасываются, движок перезапускается.
@@ -350,7 +350,7 @@ namespace MihomoLauncher.Views
                         { _assignment.Remove(kv.Key); _workingApps.Remove(kv.Key); }
                     }
 
-                    // P0-filters-1: слот изменился или удалён — его выбранный прокси проверяется заново,
+                    // Слот изменился или удалён — его выбранный прокси проверяется заново,
                     // иначе приложение висело дальше с устаревшим выбором.
                     var changedSlots = ChangedSlotIds(beforeSlots, SlotSignatures(_config));
                     if (changedSlots.Count > 0)
