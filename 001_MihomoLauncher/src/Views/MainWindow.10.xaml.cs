@@ -192,9 +192,9 @@ namespace MihomoLauncher.Views
                 try
                 {
                     SiteProbeResult probe = null;
-                    for (int attempt = 1; attempt <= 3 && !ct.IsCancellationRequested; attempt++)
+                    for (int attempt = 1; attempt <= SiteCheckAttempts && !ct.IsCancellationRequested; attempt++)
                     {
-                        probe = await SiteChecker.ProbeAsync(t.Value, 15, ct, proxy).ConfigureAwait(false);
+                        probe = await SiteChecker.ProbeAsync(t.Value, SiteCheckTimeoutSeconds, ct, proxy).ConfigureAwait(false);
                         ok = probe.Available;
                         // A nonzero status code means the site answered, so only failures with no
                         // HTTP response are retried: three attempts with a 2000 ms pause after
@@ -288,7 +288,7 @@ namespace MihomoLauncher.Views
                     Log.Error("engine-rewrite-config", ex);
                 }
                 await Task.Run(() => MihomoSetup.StartEngineAlone(_config), ct).ConfigureAwait(true);
-                if (await _mihomo.WaitApiReachableAsync(15, ct).ConfigureAwait(true))
+                if (await _mihomo.WaitApiReachableAsync(EngineStartWaitSeconds, ct).ConfigureAwait(true))
                 {
                     _engineFailLogged.Clear();
                     return true;
@@ -303,7 +303,7 @@ namespace MihomoLauncher.Views
             }
 
             await Task.Run(() => MihomoSetup.StartEngineAlone(_config), ct).ConfigureAwait(true);
-            if (await _mihomo.WaitApiReachableAsync(15, ct).ConfigureAwait(true))
+            if (await _mihomo.WaitApiReachableAsync(EngineStartWaitSeconds, ct).ConfigureAwait(true))
             {
                 _engineFailLogged.Clear();
                 return true;
@@ -314,7 +314,7 @@ namespace MihomoLauncher.Views
             // The second start gets 20 s instead of 15.
             LogEngineFailureOnce("norun", "Движок не ответил за 15 с — перезапускаю задачу. " + MihomoSetup.TaskState());
             await Task.Run(() => MihomoSetup.StartEngineAlone(_config), ct).ConfigureAwait(true);
-            if (await _mihomo.WaitApiReachableAsync(20, ct).ConfigureAwait(true))
+            if (await _mihomo.WaitApiReachableAsync(EngineRetryWaitSeconds, ct).ConfigureAwait(true))
             {
                 Log.Info("Движок поднялся со второй попытки.");
                 _engineFailLogged.Clear();
@@ -383,7 +383,7 @@ namespace MihomoLauncher.Views
                     }
 
                     await Task.Run(() => MihomoSetup.StartEngineAlone(_config), ct).ConfigureAwait(true);
-                    if (await _mihomo.WaitApiReachableAsync(20, ct).ConfigureAwait(true))
+                    if (await _mihomo.WaitApiReachableAsync(EngineRetryWaitSeconds, ct).ConfigureAwait(true))
                     {
                         Log.Info("Движок отвечает на прежнем порту " + port + " — переезд не понадобился.");
                         _engineFailLogged.Clear();
@@ -413,7 +413,7 @@ namespace MihomoLauncher.Views
 
                 // At most two moves happen while _apiPortMoves keeps counting; the counter is only
                 // raised here.
-                if (_apiPortMoves >= 2)
+                if (_apiPortMoves >= MaxApiPortMoves)
                 {
                     LogEngineFailureOnce("moves", "Порт " + port + " занят (" + listener + "), но переносить API больше некуда.");
                     return false;
@@ -447,7 +447,7 @@ namespace MihomoLauncher.Views
                 _mihomo = new MihomoController(_config);
                 _mihomo.WriteConfig(MihomoConfigBuilder.BuildArmed(_config));
                 await Task.Run(() => MihomoSetup.StartEngineAlone(_config), ct).ConfigureAwait(true);
-                if (await _mihomo.WaitApiReachableAsync(20, ct).ConfigureAwait(true))
+                if (await _mihomo.WaitApiReachableAsync(EngineRetryWaitSeconds, ct).ConfigureAwait(true))
                 {
                     Log.Info("Движок отвечает на порту " + next + " — управление восстановлено.");
                     _engineFailLogged.Clear();

@@ -65,7 +65,7 @@ public partial class MainWindow : FluentWindow
             var fillBrush = LevelGradient(Y, 70);
             var fade = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(0, 1) };
             fade.GradientStops.Add(new GradientStop(Color.FromArgb(255, 0, 0, 0), 0));
-            fade.GradientStops.Add(new GradientStop(Color.FromArgb((byte)NodeUpWaitColdSeconds, 0, 0, 0), 1));
+            fade.GradientStops.Add(new GradientStop(Color.FromArgb(40, 0, 0, 0), 1));
 
             var down = new List<Point>(count);
             var up = new List<Point>(count);

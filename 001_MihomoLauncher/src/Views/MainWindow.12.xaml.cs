@@ -394,7 +394,7 @@ namespace MihomoLauncher.Views
             var buckets = SpeedHistory.Get(e.Id, min);
             // The span in minutes is hours × 60. For example, 6 hours gives 360 minutes and
             // passes 2 and 60, and 24 hours gives 1440 minutes and passes 5 and 180.
-            chart.Set(buckets, min, hours == 24 ? 5 : hours == 6 ? 2 : 1, hours == 24 ? 180 : hours == 6 ? 60 : NicIpRefreshMinutes);
+            chart.Set(buckets, min, hours == 24 ? 5 : hours == 6 ? 2 : 1, hours == 24 ? 180 : hours == 6 ? 60 : 10);
             // The first element of the stored array is used, or 0 when this entry has no
             // reading yet.
             var speedNow = _speedNow.TryGetValue(e.Id, out var v) ? v[0] : 0;

@@ -243,7 +243,7 @@ public partial class MainWindow : FluentWindow
       // Show at least 8 rows so the table keeps its height and stripes when nearly empty. Rows are
       // only ever added. With 12 rows and 3 programs, rows 8–11 are collapsed and rows 3–7 stay as
       // blank padding.
-      int progShown = Math.Max(8, progs.Count);
+      int progShown = Math.Max(WhoRows, progs.Count);
       progStripes?.Invoke(progShown);
       while (progRows.Count < progShown)
         AddProgRow();
@@ -299,7 +299,7 @@ public partial class MainWindow : FluentWindow
       }
 
       string asnPath = owner.AsnPath;
-      int addrShown = Math.Max(8, addrs.Count);
+      int addrShown = Math.Max(WhoRows, addrs.Count);
       addrStripes?.Invoke(addrShown);
       while (aRows.Count < addrShown)
         AddAddrRow();

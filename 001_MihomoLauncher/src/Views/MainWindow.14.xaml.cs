@@ -177,7 +177,7 @@ public partial class MainWindow
                 var testName = MihomoConfigBuilder.ViaName(parsed.ProxyName, nic);
                 // Each variant gets up to 20 s, polled every 500 ms, which allows roughly 40
                 // checks.
-                var slotDeadline = DateTime.UtcNow.AddSeconds(20);
+                var slotDeadline = DateTime.UtcNow.AddSeconds(NodeUpWaitSeconds);
                 var up = false;
                 while (DateTime.UtcNow < slotDeadline && !ct.IsCancellationRequested && entry.AutoConnect)
                 {

@@ -80,7 +80,7 @@ public partial class MainWindow : FluentWindow
         }
         // Pass two clears the tried sets, so apps still unconnected retry every variant after a
         // 3-second pause.
-        for (int pass = 1; pass <= 2 && unconnected.Count > 0; pass++)
+        for (int pass = 1; pass <= ConnectPasses && unconnected.Count > 0; pass++)
         {
             if (pass > 1)
             {

@@ -60,10 +60,10 @@ namespace MihomoLauncher.Views
             // has safe mode on.
             _killTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             _killTimer.Tick += KillTimerTick;
-            _killSecondsLeft = 60;
+            _killSecondsLeft = KillPeriodSeconds;
             SyncSafeModeUi();
 
-            _healthTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(20) };
+            _healthTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(HealthPeriodSeconds) };
             _healthTimer.Tick += HealthTick;
             _healthTimer.Start();
 
@@ -353,7 +353,7 @@ namespace MihomoLauncher.Views
         void StartSafeMode()
         {
             _killRunning = true;
-            _killSecondsLeft = 60;
+            _killSecondsLeft = KillPeriodSeconds;
             _killTimer.Start();
             UpdateKillTimerUi();
         }
@@ -362,7 +362,7 @@ namespace MihomoLauncher.Views
         {
             _killRunning = false;
             _killTimer.Stop();
-            _killSecondsLeft = 60;
+            _killSecondsLeft = KillPeriodSeconds;
             UpdateKillTimerUi();
         }
 
@@ -396,7 +396,7 @@ namespace MihomoLauncher.Views
         {
             if (!IsMihomoProcessRunning())
             {
-                _killSecondsLeft = 60;
+                _killSecondsLeft = KillPeriodSeconds;
                 UpdateKillTimerUi();
                 return;
             }
@@ -404,7 +404,7 @@ namespace MihomoLauncher.Views
             if (_killSecondsLeft <= 0)
             {
                 KillMihomoNow();
-                _killSecondsLeft = 60;
+                _killSecondsLeft = KillPeriodSeconds;
             }
             UpdateKillTimerUi();
         }
@@ -471,8 +471,8 @@ namespace MihomoLauncher.Views
                 double rowW = TopRowWidth();
                 if (rowW > 0) _topRowFull = rowW;
             }
-            // Icons-only mode applies when the width cannot hold the full row plus WhoRowH.
-            bool iconsOnly = _topRowFull > 0 && width < _topRowFull + WhoRowH;
+            // Icons-only mode applies when the width cannot hold the full row plus 36 px.
+            bool iconsOnly = _topRowFull > 0 && width < _topRowFull + 36;
             if (iconsOnly != _topIconsOnly)
             {
                 _topIconsOnly = iconsOnly;

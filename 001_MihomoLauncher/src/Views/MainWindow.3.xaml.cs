@@ -307,7 +307,7 @@ public partial class MainWindow
         }
         return new Border
         {
-            Height = BadgeWidth,
+            Height = 26,
             Background = WhoHeadBg,
             CornerRadius = new CornerRadius(5),
             Padding = new WThickness(8, 0, 0, 0),
@@ -338,7 +338,7 @@ public partial class MainWindow
 
     private void InitStats()
     {
-        _statsTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+        _statsTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(StatsTickSeconds) };
         _statsTimer.Tick += (_, _) => StatsTick();
         _statsTimer.Start();
         // Текст StatusFoot и видимость TopBanner меняются не только отсюда —
@@ -359,7 +359,7 @@ public partial class MainWindow
         MaybeRefreshNicIps();
         // With a 5 s timer, every sixth counted tick, about 30 s, pings even if the set is
         // unchanged.
-        if (_statsTick % 6 == 0) MeasureStatsPing(true); // раз в 30 с — принудительно
+        if (_statsTick % StatsPingEveryTicks == 0) MeasureStatsPing(true); // раз в 30 с — принудительно
         else MeasureStatsPing(false);
         RenderStats();
     }
@@ -589,7 +589,7 @@ public partial class MainWindow
         if (e.LeftButton != MouseButtonState.Pressed) { _dragPending = null; return; }
         var cur = e.GetPosition(_dragPanel!);
         // Each axis has its own 6 px threshold. Smaller jitter leaves the press as a plain click.
-        if (Math.Abs(cur.X - _dragPressPos.X) < 6 && Math.Abs(cur.Y - _dragPressPos.Y) < 6) return;
+        if (Math.Abs(cur.X - _dragPressPos.X) < TileDragThreshold && Math.Abs(cur.Y - _dragPressPos.Y) < TileDragThreshold) return;
         // Замок доступа закрыт — тягу отменяем, просим разблокировать, Up этого жеста проглатываем
         if (!AccessLock.IsOpen(_config)) { _dragPending = null; _dragSwallowUp = true; e.Handled = true; LockPrompt.RequireAsync(this, _config); return; }
         AccessLock.Touch();

@@ -16,7 +16,7 @@ namespace MihomoLauncher.Views;
 
 public partial class MainWindow : FluentWindow
 {
-    // Each corner chip is its own rounded square, Gutter wide, with its icon centred on it.
+    // Each corner chip is its own rounded square, 22 px wide, with its icon centred on it.
     private FrameworkElement MakeCornerChip(FrameworkElement icon, Action<Brush> paint,
         Thickness margin, HorizontalAlignment side, string tip, bool busy, Action onClick,
         Brush iconBrush = null, bool guard = false)
@@ -30,7 +30,7 @@ public partial class MainWindow : FluentWindow
         var restBorder = guard ? Theme.GuardBorder : Theme.ChipBorder;
         var chip = new Border
         {
-            Width = Gutter, Height = Gutter, CornerRadius = new CornerRadius(6),
+            Width = 22, Height = 22, CornerRadius = new CornerRadius(6),
             Background = Theme.ChipBg, BorderBrush = restBorder, BorderThickness = new Thickness(1),
             HorizontalAlignment = side, VerticalAlignment = VerticalAlignment.Top, Margin = margin,
             Cursor = busy ? Cursors.Arrow : Cursors.Hand, ToolTip = tip, Opacity = busy ? 0.3 : 1,

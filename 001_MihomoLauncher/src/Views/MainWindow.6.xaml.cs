@@ -470,19 +470,19 @@ namespace MihomoLauncher.Views
             {
                 switch (msg)
                 {
-                    case 0x112: // WM_SYSCOMMAND — запрещаем SC_MAXIMIZE
+                    case WM_SYSCOMMAND: // запрещаем SC_MAXIMIZE
                         // The low four bits of wParam are used by the system, so the command is
                         // masked with 0xFFF0 before comparing.
                         if (((int)wParam & 0xFFF0) == SC_MAXIMIZE) { handled = true; }
                         break;
-                    case 0x231: // WM_ENTERSIZEMOVE — высота окна без плиток и вкладок
+                    case WM_ENTERSIZEMOVE: // высота окна без плиток и вкладок
                         _inSizeMove = true;
                         _sizeColsChanged = false;
                         // The fixed part is measured once per drag. After that, PredictHeight can
                         // add rows without measuring the layout again.
                         _sizeFixedH = ActualHeight - TilesPanel.ActualHeight - TabsPanel.ActualHeight;
                         break;
-                    case 0x232: // WM_EXITSIZEMOVE — сохраняем число столбцов и пересчитываем высоту
+                    case WM_EXITSIZEMOVE: // сохраняем число столбцов и пересчитываем высоту
                         _inSizeMove = false;
                         // TileColumns changes on every WM_SIZING but is saved only once, when the
                         // drag ends.
@@ -494,7 +494,7 @@ namespace MihomoLauncher.Views
                         }
                         RecalcHeight();
                         break;
-                    case 0x214: // WM_SIZING — подгоняем рамку по сетке плиток
+                    case WM_SIZING: // подгоняем рамку по сетке плиток
                         // The RECT at lParam is edited in place. Returning TRUE tells the system
                         // the rectangle was processed.
                         SnapSizingRect((int)wParam, lParam);

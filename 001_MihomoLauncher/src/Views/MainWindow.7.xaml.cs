@@ -34,7 +34,7 @@ public partial class MainWindow : FluentWindow
             {
                 Log.Info("Найдено больше одного движка — оставляю один и перезапускаю начисто.");
                 await Task.Run(() => MihomoSetup.StartEngineAlone(_config)).ConfigureAwait(true);
-                if (await _mihomo.WaitApiReachableAsync(15).ConfigureAwait(true))
+                if (await _mihomo.WaitApiReachableAsync(EngineStartWaitSeconds).ConfigureAwait(true))
                 {
                     ReapplyLiveConfig(null);
                     Log.Info("Лишние движки убраны, маршруты перезаписаны.");
@@ -58,7 +58,7 @@ public partial class MainWindow : FluentWindow
                 {
                     Log.Info("TUN не поднялся после перезаливки — перезапускаю движок начисто.");
                     await Task.Run(() => MihomoSetup.StartEngineAlone(_config)).ConfigureAwait(true);
-                    if (await _mihomo.WaitApiReachableAsync(15).ConfigureAwait(true))
+                    if (await _mihomo.WaitApiReachableAsync(EngineStartWaitSeconds).ConfigureAwait(true))
                     {
                         ReapplyLiveConfig(null);
                         Log.Info("Движок перезапущен, маршруты перезаписаны.");
@@ -195,7 +195,7 @@ public partial class MainWindow : FluentWindow
                 var scale = Math.Min(1 << Math.Min(fails - 1, 10), 40);
                 _retryNextAt[it.Id] = DateTime.UtcNow.AddSeconds(RuleRetryPeriodSeconds * scale);
                 // Подсказка — один раз на правило, на шестой неудаче подряд.
-                if (fails == 6)
+                if (fails == RetryFailsBeforeQuiet)
                     Log.Info("Правило «" + it.Name + "» не подключается " + fails + " раз подряд — перехожу на редкие попытки (раз в час). "
                            + "Похоже, дело не в лаунчере: проверьте адрес проверки у этого правила.");
             }
@@ -410,7 +410,7 @@ public partial class MainWindow : FluentWindow
         }
         Log.Info("Маршруты не вернулись — перезапускаю движок начисто.");
         await Task.Run(() => MihomoSetup.StartEngineAlone(_config)).ConfigureAwait(true);
-        if (!await _mihomo.WaitApiReachableAsync(15).ConfigureAwait(true)) return false;
+        if (!await _mihomo.WaitApiReachableAsync(EngineStartWaitSeconds).ConfigureAwait(true)) return false;
         ReapplyLiveConfig();
         await Task.Delay(1500).ConfigureAwait(true);
         // After a full restart, any verdict other than bypassing counts as success.

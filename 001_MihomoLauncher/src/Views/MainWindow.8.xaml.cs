@@ -488,7 +488,7 @@ namespace MihomoLauncher.Views
             double captionSize = 13;
             // The font shrinks in 0.5 pt steps from 13 and never goes below 10.5. Text still too
             // wide after that is trimmed with an ellipsis, and the tooltip below shows it in full.
-            while (captionSize > 10.5 && TextWidth(caption, captionSize, captionWeight) > CaptionButtonsWidth)
+            while (captionSize > 10.5 && TextWidth(caption, captionSize, captionWeight) > 100)
                 captionSize -= .5;
             var tileText = new TextBlock
             {
@@ -497,12 +497,12 @@ namespace MihomoLauncher.Views
                 FontWeight = captionWeight,
                 TextAlignment = System.Windows.TextAlignment.Center,
                 HorizontalAlignment = HorizontalAlignment.Center,
-                MaxWidth = CaptionButtonsWidth,
+                MaxWidth = 100,
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 Foreground = bright ? Theme.TextPrimary : Theme.TextDisabled,
                 Margin = new Thickness(0, 3, 0, 0)
             };
-            if (TextWidth(caption, captionSize, captionWeight) > CaptionButtonsWidth)
+            if (TextWidth(caption, captionSize, captionWeight) > 100)
                 tileText.ToolTip = caption;
             stack.Children.Add(tileText);
 
@@ -617,7 +617,7 @@ namespace MihomoLauncher.Views
                 };
                 helpBox.Children.Add(new Border
                 {
-                    Width = Gutter, Height = Gutter,
+                    Width = 22, Height = 22,
                     CornerRadius = new CornerRadius(6),
                     Background = Theme.OverlayCardBg
                 });

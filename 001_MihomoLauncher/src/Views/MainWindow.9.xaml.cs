@@ -17,7 +17,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
 		}
 		bool anyVpnRule = System.Linq.Enumerable.Any(_config.Apps ?? new System.Collections.Generic.List<AppEntry>(), (AppEntry a) => a != null && a.RequiresVpn && a.AutoConnect);
 		for (int attempt = 1; attempt <= 2; attempt++) {
-			await RunCheckFlowAsync(attempt != 1 ? 20 : 40).ConfigureAwait(continueOnCapturedContext: true);
+			await RunCheckFlowAsync(attempt != 1 ? NodeUpWaitSeconds : NodeUpWaitColdSeconds).ConfigureAwait(continueOnCapturedContext: true);
 			Log.Info("Автозапуск: подключение (попытка " + attempt + ") — правил через VPN: " + _assignment.Count);
 			if (_assignment.Count > 0 || !anyVpnRule) {
 				break;
@@ -54,7 +54,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
 		if (changed2) {
 			SaveRuleSwitches("connect-all");
 		}
-		await RunCheckFlowAsync(20, true);
+		await RunCheckFlowAsync(NodeUpWaitSeconds, true);
 	}
 	private async System.Threading.Tasks.Task ResolveProxyGeosAsync() {
 		try {

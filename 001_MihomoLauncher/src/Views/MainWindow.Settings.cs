@@ -416,8 +416,8 @@ public partial class MainWindow : Ui.FluentWindow
                 EndPoint = new Point(0, bottom),
                 GradientStops =
                 {
-                    new GradientStop(Tint(Theme.SpeedBlue), At(CaptionButtonsWidth)),
-                    new GradientStop(Tint(Theme.SpeedGreen), At(Gutter)),
+                    new GradientStop(Tint(Theme.SpeedBlue), At(100)),
+                    new GradientStop(Tint(Theme.SpeedGreen), At(22)),
                     new GradientStop(Tint(Theme.SpeedAmber), At(3.2)),
                     new GradientStop(Tint(Theme.SpeedRed), At(0.3))
                 }

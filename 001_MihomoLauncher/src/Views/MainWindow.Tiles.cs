@@ -222,7 +222,7 @@ public partial class MainWindow {
         stack.Children.Add(track);
         RenderSpeed(entry.Id, view);
         var plate = new Border {
-            Height = 32, Margin = new Thickness(5, 0, 5, 5), VerticalAlignment = VerticalAlignment.Bottom,
+            Height = SpeedPlateHeight, Margin = new Thickness(5, 0, 5, 5), VerticalAlignment = VerticalAlignment.Bottom,
             CornerRadius = new CornerRadius(7), Background = Theme.PlateNeutralBg, BorderBrush = Theme.PlateNeutralBorder,
             BorderThickness = new Thickness(1), Cursor = Cursors.Hand, ToolTip = Loc.T("Main_TipTileSpeed"), Child = stack
         };

@@ -462,7 +462,7 @@ namespace MihomoLauncher.Views
 
             var plate = new Border
             {
-                Height = 32,
+                Height = NicPlateHeight,
                 Margin = new Thickness(5, 0, 5, 5 + SpeedStrip),
                 Padding = new Thickness(clickable ? 9 : 4, 0, 4, 0),
                 VerticalAlignment = VerticalAlignment.Bottom,
