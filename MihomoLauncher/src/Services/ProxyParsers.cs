@@ -205,8 +205,8 @@ namespace MihomoLauncher.Services
             string fp = Get("fp");
             string pbk = Get("pbk");
             string sid = Get("sid");
-            string pathPath = Get("path");
-            string host_hdr = Get("host");
+            string wsPath = Get("path");
+            string hostHeader = Get("host");
             string serviceName = Get("serviceName"); if (serviceName == "") serviceName = Get("servicename");
 
             var lines = new List<string>
@@ -235,11 +235,11 @@ namespace MihomoLauncher.Services
             {
                 lines.Add("    ws-opts:");
                 // The WebSocket path defaults to "/" when the link has none.
-                lines.Add("      path: " + Q(pathPath == "" ? "/" : pathPath));
-                if (host_hdr != "")
+                lines.Add("      path: " + Q(wsPath == "" ? "/" : wsPath));
+                if (hostHeader != "")
                 {
                     lines.Add("      headers:");
-                    lines.Add("        Host: " + Q(host_hdr));
+                    lines.Add("        Host: " + Q(hostHeader));
                 }
             }
             else if (type == "grpc")
@@ -496,8 +496,7 @@ namespace MihomoLauncher.Services
             }
             // A trailing colon with nothing after it fails; the port must parse within 1 to 65535.
             if (colon < 0 || colon >= s.Length - 1) return false;
-            string ps = s.Substring(colon + 1);
-            return int.TryParse(ps, out port) && port > 0 && port <= 65535;
+            return int.TryParse(s.Substring(colon + 1), out port) && port > 0 && port <= 65535;
         }
 
         /// <summary>

@@ -80,8 +80,7 @@ namespace MihomoLauncher.Services
                 Split(raw, out type, out value);
                 IPAddress via = null;
                 bool catches = q.CanCatch && Catches(type, value, NoResolve(raw), q, out via);
-                bool by = catches || TextMatch(raw, type, value, q);
-                if (!by) continue;
+                if (!catches && !TextMatch(raw, type, value, q)) continue;
                 hit.Count++;
                 if (catches && hit.Catch == null)
                 {

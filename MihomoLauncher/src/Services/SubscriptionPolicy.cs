@@ -550,17 +550,17 @@ namespace MihomoLauncher.Services
                 if (kind == "SUB-RULE" || kind == "SCRIPT")
                 { policy.Dropped.Add(raw); continue; }
 
-                string appTarget = parts[1].Trim();
+                string payload = parts[1].Trim();
                 string mapped = MapTarget(parts[2].Trim(), groups, name);
 
                 if (kind == "RULE-SET")
                 {
                     // Refers to a list that is unknown or was dropped as a local file, so the rule
                     // is dropped.
-                    if (!renamed.TryGetValue(appTarget, out var uniq)) { policy.Dropped.Add(raw); continue; }
-                    var src2 = sources[appTarget];
-                    AddRow(policy, new SubRow { Title = src2.Title, RelPath = src2.RelPath, Format = src2.Format, Items = src2.Items, Action = ActionFor(mapped, name) });
-                    appTarget = uniq;
+                    if (!renamed.TryGetValue(payload, out var uniq)) { policy.Dropped.Add(raw); continue; }
+                    var source = sources[payload];
+                    AddRow(policy, new SubRow { Title = source.Title, RelPath = source.RelPath, Format = source.Format, Items = source.Items, Action = ActionFor(mapped, name) });
+                    payload = uniq;
                 }
                 else if (kind == "AND" || kind == "OR" || kind == "NOT")
                 {
@@ -570,7 +570,7 @@ namespace MihomoLauncher.Services
                     // example, "((RULE-SET,ads),(NETWORK,UDP))" becomes
                     // "((RULE-SET,sub__ads),(NETWORK,UDP))". One unknown reference drops the whole
                     // rule.
-                    appTarget = Regex.Replace(appTarget, @"\(\s*RULE-SET\s*,\s*([^,)]+)", m =>
+                    payload = Regex.Replace(payload, @"\(\s*RULE-SET\s*,\s*([^,)]+)", m =>
                     {
                         if (renamed.TryGetValue(m.Groups[1].Value.Trim(), out var u0)) return "(RULE-SET," + u0;
                         missing = true;
@@ -580,7 +580,7 @@ namespace MihomoLauncher.Services
                 }
                 if (kind != "RULE-SET")
                     AddRow(policy, new SubRow { Title = null, Action = ActionFor(mapped, name), Items = new List<string> { parts[0].Trim() + "," + parts[1].Trim() } });
-                string line = parts[0].Trim() + "," + appTarget + "," + mapped;
+                string line = parts[0].Trim() + "," + payload + "," + mapped;
                 // Trailing options such as no-resolve are carried over after the target.
                 foreach (var extra in parts.Skip(3)) line += "," + extra.Trim();
                 policy.RuleLines.Add(Quote(line));

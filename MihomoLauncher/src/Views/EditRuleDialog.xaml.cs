@@ -345,8 +345,7 @@ namespace MihomoLauncher.Views
             // below.
             var dup = new HashSet<string>(_items.Where(i => i.IsTemplate).Select(i => i.ClashRuleUrl ?? ""), StringComparer.OrdinalIgnoreCase);
             var dlg = new LinkTemplatePickerDialog { Owner = this, ExcludeClashUrls = dup };
-            bool? ok = dlg.ShowDialog();
-            if (ok != true || dlg.Selected is not BlackMatrixService svc) return;
+            if (dlg.ShowDialog() != true || dlg.Selected is not BlackMatrixService svc) return;
             if (dup.Contains(svc.ClashUrl ?? "")) return; // already in the list
             // The name is filled only while it is blank; the service's check URL replaces the current one.
             if (string.IsNullOrWhiteSpace(TxtName.Text) && !string.IsNullOrWhiteSpace(svc.Name))
@@ -502,7 +501,7 @@ namespace MihomoLauncher.Views
             // A built-in has no rule list, so only its network options are saved.
             if (_editing != null && _editing.IsAllTraffic)
             {
-                var sysOnly = new AppEntry
+                Result = new AppEntry
                 {
                     Id = _editing.Id, Name = _editing.Name, IsAllTraffic = true,
                     RequiresVpn = _editing.RequiresVpn,
@@ -517,7 +516,6 @@ namespace MihomoLauncher.Views
                     VpnSlotOrder = _allowChoices.Where(c => c.Rank > 0).OrderBy(c => c.Rank).Select(c => c.Id)
                         .Concat(_hiddenRankedIds).ToList()
                 };
-                Result = sysOnly;
                 // Setting DialogResult throws when the window was not opened with ShowDialog;
                 // catching it still lets Close run.
                 try { DialogResult = true; } catch (InvalidOperationException) { }
@@ -790,16 +788,16 @@ namespace MihomoLauncher.Views
             public static ItemRow FromSite(RuleSite s)
             {
                 var n = s.RuleItems?.Count ?? 0;
-                bool isT = !string.IsNullOrWhiteSpace(s.ClashRuleUrl);
+                bool isTemplate = !string.IsNullOrWhiteSpace(s.ClashRuleUrl);
                 // Name only for the label -- a manually entered block (empty ClashRuleUrl) has no catalog id.
-                var tplName = isT ? BlackMatrixCatalog.NameForUrl(s.ClashRuleUrl, "") : "";
+                var tplName = isTemplate ? BlackMatrixCatalog.NameForUrl(s.ClashRuleUrl, "") : "";
                 return new ItemRow
                 {
                     IsSite = true, Launch = s.Launch,
                     Url = s.Url ?? "", ClashRuleUrl = s.ClashRuleUrl ?? "",
                     TemplateName = tplName, RuleItems = s.RuleItems ?? new List<string>(),
                     RuleFetchedUtc = s.RuleFetchedUtc ?? "",
-                    TemplateLabel = isT
+                    TemplateLabel = isTemplate
                         ? (tplName.Length > 0 ? Loc.T("Rule_TplRanges", tplName, n) : Loc.T("Rule_TplRangesNoName", n))
                         : ""
                 };

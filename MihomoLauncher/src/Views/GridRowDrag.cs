@@ -176,7 +176,7 @@ namespace MihomoLauncher.Views
             var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
             foreach (var r in RealizedRows())
             {
-                if (r.Item == (object)_item)
+                if (r.Item == _item)
                 {
                     r.Opacity = 0.18;
                     r.RenderTransform = null;

@@ -49,10 +49,9 @@ namespace MihomoLauncher.Views
                     FindButton(CardOf(pb), okText)?.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                 };
 
-                var dlg = OverlayDialog.ConfirmContentAsync(owner, Loc.T("Lock_Title"), content,
-                    okText, Loc.T("Set_BtnCancel"), 380, null);
                 // Cancelling ends the loop without retrying.
-                if (!await dlg) return false;
+                if (!await OverlayDialog.ConfirmContentAsync(owner, Loc.T("Lock_Title"), content,
+                    okText, Loc.T("Set_BtnCancel"), 380, null)) return false;
                 if (AccessLock.TryOpen(cfg, pb.Password)) return true;
                 wrong = true;
             }

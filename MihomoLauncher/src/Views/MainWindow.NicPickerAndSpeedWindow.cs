@@ -49,8 +49,6 @@ namespace MihomoLauncher.Views
             if (_vpnPicker != null) _vpnPicker.IsOpen = false;
             HookPickerDismiss();
 
-            var original = NetCards.Clean(entry.Interfaces);
-            var order = new List<string>(original);
             _netCardsCache = null;      // open it on the cards plugged in now, not the last minute's
 
             // every card there is now, plus the chosen ones that aren't plugged in, so they can still
@@ -207,7 +205,7 @@ namespace MihomoLauncher.Views
             actions.Children.Add(close);
 
             // Background priority keeps the five-second redraw below input and rendering work.
-            var timer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromSeconds(5) };
+            var timer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background, Dispatcher) { Interval = UiTick };
             timer.Tick += (s, e) => RedrawSpeedHistory(entry, chart, hours, stats, totalText, null);
             timer.Start();
             win.Closed += (s, e) =>

@@ -201,7 +201,7 @@ namespace MihomoLauncher.Views
             {
                 // Repaints instead of resetting, so a chip that is still the drop target keeps its
                 // highlight.
-                PaintTab(chip, _tabDrop == (object)t);
+                PaintTab(chip, _tabDrop == t);
                 if (close != null) close.Visibility = Visibility.Collapsed;
             };
             chip.MouseLeftButtonDown += OnTabDown;

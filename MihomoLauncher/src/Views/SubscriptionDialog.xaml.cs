@@ -178,8 +178,7 @@ public partial class SubscriptionDialog : Wpf.Ui.Controls.FluentWindow
         _views.Clear();
         // The cache is dropped because a refresh may have rewritten the list files.
         lock (_cache) _cache.Clear();
-        var cachePath = SubscriptionPolicy.CachePath(_cfg, _proxyName);
-        var info = new System.IO.FileInfo(cachePath);
+        var info = new System.IO.FileInfo(SubscriptionPolicy.CachePath(_cfg, _proxyName));
         if (!info.Exists) { LblSummary.Text = Loc.T("Sub_NotDownloaded"); LblHint.Visibility = Visibility.Collapsed; return; }
         var policy = SubscriptionPolicy.For(_cfg, _proxyName);
         var age = info.LastWriteTime.ToString("dd.MM.yyyy HH:mm");

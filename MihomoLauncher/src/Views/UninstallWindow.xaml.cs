@@ -115,18 +115,18 @@ namespace MihomoLauncher.Views
                 _sApp.Running(); _sApp.Done(await UninstallService.CloseLauncherAsync(System.Threading.CancellationToken.None)); Bar2.Value = (++done) / (double)total * 100;
                 _sEngine.Running(); _sEngine.Done(await UninstallService.StopMihomoAsync(System.Threading.CancellationToken.None)); Bar2.Value = (++done) / (double)total * 100;
                 _sAuto.Running();
-                string ares = UninstallService.RemoveAutostart();
-                if (ares.StartsWith(Loc.T("Uni_ErrorPrefix"))) _sAuto.Fail(ares); else _sAuto.Done(ares);
+                string autostartResult = UninstallService.RemoveAutostart();
+                if (autostartResult.StartsWith(Loc.T("Uni_ErrorPrefix"))) _sAuto.Fail(autostartResult); else _sAuto.Done(autostartResult);
                 Bar2.Value = (++done) / (double)total * 100;
                 _sService.Running();
-                string tres = await UninstallService.DeleteTaskAsync(System.Threading.CancellationToken.None);
+                string taskResult = await UninstallService.DeleteTaskAsync(System.Threading.CancellationToken.None);
                 // Failure is read from a localized prefix on the returned text, not from an
                 // exception. Any other text counts as success.
-                if (tres.StartsWith(Loc.T("Uni_TaskFailPrefix"))) _sService.Fail(tres); else _sService.Done(tres);
+                if (taskResult.StartsWith(Loc.T("Uni_TaskFailPrefix"))) _sService.Fail(taskResult); else _sService.Done(taskResult);
                 Bar2.Value = (++done) / (double)total * 100;
                 _sData.Running();
-                string dres = UninstallService.CleanServiceData();
-                if (dres.StartsWith(Loc.T("Uni_ErrorPrefix"))) _sData.Fail(dres); else _sData.Done(dres);
+                string dataResult = UninstallService.CleanServiceData();
+                if (dataResult.StartsWith(Loc.T("Uni_ErrorPrefix"))) _sData.Fail(dataResult); else _sData.Done(dataResult);
                 Bar2.Value = (++done) / (double)total * 100;
             }
             catch (Exception ex) { Log.Error("UninstallWindow", ex); }

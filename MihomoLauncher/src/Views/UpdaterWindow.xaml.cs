@@ -47,10 +47,9 @@ namespace MihomoLauncher.Views
                 // The old version is already back in place; bring it back up.
                 try
                 {
-                    var exe = VersionInfo.LauncherExeIn(_opt.InstallRoot);
                     System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                     {
-                        FileName = exe,
+                        FileName = VersionInfo.LauncherExeIn(_opt.InstallRoot),
                         UseShellExecute = true,
                         WorkingDirectory = _opt.InstallRoot
                     });
