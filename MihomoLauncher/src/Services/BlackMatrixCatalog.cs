@@ -352,8 +352,8 @@ namespace MihomoLauncher.Services
 
                 var parts = line.Split('|');
                 var name  = parts[0].Trim();
-                var ck    = parts.Length > 1 ? parts[1].Trim() : "";
-                var purl  = parts.Length > 2 ? parts[2].Trim() : "";
+                var checkUrl    = parts.Length > 1 ? parts[1].Trim() : "";
+                var clashUrl  = parts.Length > 2 ? parts[2].Trim() : "";
                 // A line starting with "|" has an empty name and is skipped.
                 if (name.Length == 0 || !seen.Add(name)) continue;
 
@@ -362,8 +362,8 @@ namespace MihomoLauncher.Services
                 list.Add(new BlackMatrixService
                 {
                     Name     = name,
-                    ClashUrl = purl.Length > 0 ? MigrateUrlNoCatalog(purl) : ClashUrlFor(name),
-                    CheckUrl = ck,
+                    ClashUrl = clashUrl.Length > 0 ? MigrateUrlNoCatalog(clashUrl) : ClashUrlFor(name),
+                    CheckUrl = checkUrl,
                 });
             }
 

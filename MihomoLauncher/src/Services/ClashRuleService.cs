@@ -53,8 +53,7 @@ namespace MihomoLauncher.Services
         /// <summary>Downloads the site's list again: RuleItems and RuleFetchedUtc change only on success.</summary>
         public static async Task RefreshAsync(RuleSite site)
         {
-            var items = await FetchRuleItemsAsync(site.ClashRuleUrl).ConfigureAwait(false);
-            site.RuleItems = items;
+            site.RuleItems = await FetchRuleItemsAsync(site.ClashRuleUrl).ConfigureAwait(false);
             site.RuleFetchedUtc = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
         }
 

@@ -166,22 +166,22 @@ namespace MihomoLauncher.Services
         private static void HostOnly(DnsEntry e, string rest, DnsProto proto, string prefix)
         {
             // udp://host:53/ and tls://host:853 are how some clients write it.
-            string slash = rest;
-            { int s = slash.IndexOfAny(new[] { '/', '#', '?' }); if (s >= 0) slash = slash.Substring(0, s); }
+            string hostPort = rest;
+            { int s = hostPort.IndexOfAny(new[] { '/', '#', '?' }); if (s >= 0) hostPort = hostPort.Substring(0, s); }
 
             // A literal IP written with its scheme must take the address path, otherwise
             // "tls://185.228.168.10:853" would be accepted as a hostname.
-            if (TrySplitAddress(slash, out IPAddress ip, out int aport))
+            if (TrySplitAddress(hostPort, out IPAddress ip, out int aport))
             { SetAddress(e, ip, aport, proto, prefix); return; }
 
-            string host = slash;
+            string host = hostPort;
             int port = 0;
-            int c = slash.LastIndexOf(':');
+            int c = hostPort.LastIndexOf(':');
             if (c > 0)
             {
-                if (!int.TryParse(slash.Substring(c + 1), out port) || port <= 0 || port > 65535)
+                if (!int.TryParse(hostPort.Substring(c + 1), out port) || port <= 0 || port > 65535)
                     { Fail(e, Loc.T("Dns_ErrPort")); return; }
-                host = slash.Substring(0, c);
+                host = hostPort.Substring(0, c);
             }
             if (!ValidHostName(host)) { Fail(e, Loc.T("Dns_ErrHost", host)); return; }
 
@@ -215,9 +215,8 @@ namespace MihomoLauncher.Services
             e.IsIPv6 = e.IsIp && ip.AddressFamily == AddressFamily.InterNetworkV6;
             e.Host = host.ToLowerInvariant();
 
-            string canon = "https://" + uri.Authority.ToLowerInvariant() + uri.AbsolutePath +
-                           (h3 ? "#h3=true" : "");
-            e.Engine = canon;
+            e.Engine = "https://" + uri.Authority.ToLowerInvariant() + uri.AbsolutePath +
+                       (h3 ? "#h3=true" : "");
         }
 
         private static bool ValidHostName(string host)
@@ -786,8 +785,8 @@ namespace MihomoLauncher.Services
             if (first.Addresses.Count == 0) return Loc.T("Dns_TestEmpty", first.Ms);
 
             string s = Loc.T("Dns_TestOk", first.Ms);
-            Answer varied = answers.Skip(1).FirstOrDefault();
-            if (varied != null && varied.Ok && (varied.Stub || varied.NxDomain))
+            Answer adAnswer = answers.Skip(1).FirstOrDefault();
+            if (adAnswer != null && adAnswer.Ok && (adAnswer.Stub || adAnswer.NxDomain))
                 s += " · " + Loc.T("Dns_TestBlocksAds");
             return s;
         }

@@ -21,8 +21,8 @@ namespace MihomoLauncher.Services
             MihomoController ctl = null;
             try
             {
-                var load = cfg ?? AppConfigStore.Load();
-                if (load != null) ctl = new MihomoController(load);
+                var config = cfg ?? AppConfigStore.Load();
+                if (config != null) ctl = new MihomoController(config);
             }
             catch (Exception ex) { Log.Error("shutdown-config", ex); }
 

@@ -32,8 +32,7 @@ namespace MihomoLauncher.Services
         {
             try
             {
-                var list = Holders(path);
-                return string.Join(", ", list.Distinct(StringComparer.OrdinalIgnoreCase));
+                return string.Join(", ", Holders(path).Distinct(StringComparer.OrdinalIgnoreCase));
             }
             catch { return ""; }
         }

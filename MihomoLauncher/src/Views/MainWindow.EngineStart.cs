@@ -201,7 +201,7 @@ namespace MihomoLauncher.Views
                         // each failed one, including the last.
                         if (ok || probe.StatusCode != 0)
                             break;
-                        Log.Info("Проверка «" + t.Key.Name + "» (" + t.Value + "), попытка " + attempt + " из 3: " + probe.Reason);
+                        Log.Info("Проверка «" + t.Key.Name + "» (" + t.Value + "), попытка " + attempt + " из " + SiteCheckAttempts + ": " + probe.Reason);
                         try
                         {
                             await Task.Delay(2000, ct).ConfigureAwait(false);
@@ -312,7 +312,7 @@ namespace MihomoLauncher.Views
                 return false;
 
             // The second start gets 20 s instead of 15.
-            LogEngineFailureOnce("norun", "Движок не ответил за 15 с — перезапускаю задачу. " + MihomoSetup.TaskState());
+            LogEngineFailureOnce("norun", "Движок не ответил за " + EngineStartWaitSeconds + " с — перезапускаю задачу. " + MihomoSetup.TaskState());
             await Task.Run(() => MihomoSetup.StartEngineAlone(_config), ct).ConfigureAwait(true);
             if (await _mihomo.WaitApiReachableAsync(EngineRetryWaitSeconds, ct).ConfigureAwait(true))
             {

@@ -201,19 +201,19 @@ namespace MihomoLauncher.Views
             // The scrim is only added when the window content is a Grid. It spans every row and
             // column, and Z-index 900 puts it above the tiles. Its Transparent brush is
             // hit-testable, so clicks outside the list land on it and not on a tile.
-            var busyRoot = Content as Grid;
-            if (busyRoot != null)
+            var rootGrid = Content as Grid;
+            if (rootGrid != null)
             {
-                if (busyRoot.RowDefinitions.Count > 1) Grid.SetRowSpan(scrim, busyRoot.RowDefinitions.Count);
-                if (busyRoot.ColumnDefinitions.Count > 1) Grid.SetColumnSpan(scrim, busyRoot.ColumnDefinitions.Count);
+                if (rootGrid.RowDefinitions.Count > 1) Grid.SetRowSpan(scrim, rootGrid.RowDefinitions.Count);
+                if (rootGrid.ColumnDefinitions.Count > 1) Grid.SetColumnSpan(scrim, rootGrid.ColumnDefinitions.Count);
                 Panel.SetZIndex(scrim, 900);
-                busyRoot.Children.Add(scrim);
+                rootGrid.Children.Add(scrim);
             }
             // Closed runs however the list closes: a row click, Escape, a click in the window,
             // deactivation or a move.
             pop.Closed += (_, __) =>
             {
-                if (busyRoot != null) busyRoot.Children.Remove(scrim);
+                if (rootGrid != null) rootGrid.Children.Remove(scrim);
                 // Clear the field only while it still points at this popup, so a list opened later
                 // is not forgotten.
                 if (ReferenceEquals(_vpnPicker, pop)) _vpnPicker = null;
@@ -516,13 +516,13 @@ namespace MihomoLauncher.Views
             // convert between them, with 1 when there is no source yet.
             double dpiX = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformToDevice.M11 ?? 1;
             double dpiY = PresentationSource.FromVisual(this)?.CompositionTarget?.TransformToDevice.M22 ?? 1;
-            double diaW, diaH;
+            double widthDip, heightDip;
             // While ResultRoot is hidden, the frame is pinned to the current size, so dragging
             // does not resize the window.
             if (ResultRoot.Visibility != Visibility.Visible)
             {
-                diaW = ActualWidth;
-                diaH = ActualHeight;
+                widthDip = ActualWidth;
+                heightDip = ActualHeight;
             }
             else
             {
@@ -532,17 +532,17 @@ namespace MihomoLauncher.Views
                 // and the corners.
                 if (edge == 3 || edge == 6) // верхняя или нижняя сторона — столбцы по высоте
                 {
-                    // Despite its name, this is the whole dragged window height in DIPs.
-                    double targetRow = (r.Bottom - r.Top) / dpiY;
+                    // The whole dragged window height in DIPs.
+                    double targetHeight = (r.Bottom - r.Top) / dpiY;
                     // Ближайшая по высоте раскладка; при почти равных выбираем ближе к текущему числу столбцов.
                     int cur = Math.Max(lo, Math.Min(hi, _tileCols));
                     c = cur;
                     // Heights within 0.5 DIP count as equal, and ties go to the column count
                     // nearest the current one, so the layout does not flicker between two counts.
-                    double best = Math.Abs(PredictHeight(cur) - targetRow);
+                    double best = Math.Abs(PredictHeight(cur) - targetHeight);
                     for (int j = lo; j <= hi; j++)
                     {
-                        double bestNext = Math.Abs(PredictHeight(j) - targetRow);
+                        double bestNext = Math.Abs(PredictHeight(j) - targetHeight);
                         if (bestNext < best - 0.5 || (bestNext <= best + 0.5 && Math.Abs(j - cur) < Math.Abs(c - cur)))
                         {
                             best = bestNext; c = j;
@@ -566,13 +566,13 @@ namespace MihomoLauncher.Views
                     _config.TileColumns = c;
                     _sizeColsChanged = true;
                 }
-                diaW = GridWindowWidth(c);
+                widthDip = GridWindowWidth(c);
                 // When even the largest column count does not fit, the height is capped at the
                 // work area.
-                diaH = Math.Min(PredictHeight(c), workAreaH);
+                heightDip = Math.Min(PredictHeight(c), workAreaH);
             }
-            int w = (int)Math.Round(diaW * dpiX);
-            int h = (int)Math.Round(diaH * dpiY);
+            int w = (int)Math.Round(widthDip * dpiX);
+            int h = (int)Math.Round(heightDip * dpiY);
             switch (edge)
             {
                 // WMSZ_LEFT, WMSZ_TOPLEFT and WMSZ_BOTTOMLEFT move the left edge, so the right

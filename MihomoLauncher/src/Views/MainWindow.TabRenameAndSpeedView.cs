@@ -54,16 +54,16 @@ namespace MihomoLauncher.Views
                 VerticalAlignment = VerticalAlignment.Center,
             };
             var mark = new Grid { Width = 24, Height = 24, Children = { ring, plus } };
-            var aiStack = new StackPanel
+            var markAndLabel = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            aiStack.Children.Add(mark);
+            markAndLabel.Children.Add(mark);
             // This is an empty 8-pixel spacer between the mark and the label.
-            aiStack.Children.Add(new TextBlock { Width = 8 });
-            aiStack.Children.Add(label);
+            markAndLabel.Children.Add(new TextBlock { Width = 8 });
+            markAndLabel.Children.Add(label);
             // A transparent background, unlike none, makes the gaps between children hit-testable,
             // so hover and click work across the whole tile.
             var grid = new Grid
@@ -71,7 +71,7 @@ namespace MihomoLauncher.Views
                 Height = 38,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
                 Background = System.Windows.Media.Brushes.Transparent,
-                Children = { fill, frame, aiStack },
+                Children = { fill, frame, markAndLabel },
             };
             // The press is marked handled so containers above do not also react to it.
             grid.AddHandler(UIElement.MouseDownEvent,
@@ -415,15 +415,15 @@ namespace MihomoLauncher.Views
             // shows a dash instead of dividing by zero.
             stats.Children.Add(NicStatCell(MihomoLauncher.Services.Loc.T("Main_SpeedAvgLong"), count > 0 ? Mbit(totalDown / count) : "—",
                 MihomoLauncher.Services.Loc.T("Main_SpeedMbit"), null));
-            stats.Children.Add(NicStatCell(MihomoLauncher.Services.Loc.T("Main_SpeedDown"), FormatSpeed(totalDown), "", null));
-            stats.Children.Add(NicStatCell(MihomoLauncher.Services.Loc.T("Main_SpeedUp"), FormatSpeed(totalUp), "", null));
+            stats.Children.Add(NicStatCell(MihomoLauncher.Services.Loc.T("Main_SpeedDown"), FormatBytes(totalDown), "", null));
+            stats.Children.Add(NicStatCell(MihomoLauncher.Services.Loc.T("Main_SpeedUp"), FormatBytes(totalUp), "", null));
 
             // Скачано/отдано — всего за время ведения истории: одна строка под блоком.
             var tot = SpeedHistory.GetTotal(e.Id);
             totalText.Text = tot != null
                 ? MihomoLauncher.Services.Loc.T("Main_SpeedTotal", SpeedHistory.TimeOf(tot.Since).ToLocalTime().ToString("dd.MM.yyyy HH:mm")) + "\n"
-                  + MihomoLauncher.Services.Loc.T("Main_SpeedTotalDown", FormatSpeed(tot.Down)) + "\n"
-                  + MihomoLauncher.Services.Loc.T("Main_SpeedTotalUp", FormatSpeed(tot.Up))
+                  + MihomoLauncher.Services.Loc.T("Main_SpeedTotalDown", FormatBytes(tot.Down)) + "\n"
+                  + MihomoLauncher.Services.Loc.T("Main_SpeedTotalUp", FormatBytes(tot.Up))
                 : MihomoLauncher.Services.Loc.T("Main_SpeedTotalNone");
             if (legend != null) legend.Visibility = buckets.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         }

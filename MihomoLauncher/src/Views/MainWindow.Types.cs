@@ -33,7 +33,7 @@ public partial class MainWindow : FluentWindow
 
             // Логарифмическая шкала: 0,01…200 Мбит/с.
             double Y(double mbit) =>
-                padTop + plotH - (Math.Log10(Math.Max(0.01, Math.Min(200, mbit))) + 2) / 4.30103 * plotH;
+                padTop + plotH - (Math.Log10(Math.Max(0.01, Math.Min(200, mbit))) - Lo) / (Hi - Lo) * plotH;
 
             // Every return after this point must pop this clip first, so pushes and pops stay
             // balanced.

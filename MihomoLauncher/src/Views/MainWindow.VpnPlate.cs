@@ -88,13 +88,13 @@ public partial class MainWindow : FluentWindow
     {
         // An entry with no assigned node gets a single empty label rather than an empty array. The
         // caller reads vpnLabel[0] without a length check.
-        if (e == null || !_assignment.TryGetValue(e.Id, out var scopeId)) return new[] { "" };
-        _proxySlot.TryGetValue(scopeId, out var scope);
+        if (e == null || !_assignment.TryGetValue(e.Id, out var proxyName)) return new[] { "" };
+        _proxySlot.TryGetValue(proxyName, out var slotInfo);
         // When the node has no name, the assignment id is shown instead.
-        var full = scope is { Name: { Length: > 0 } } n ? n.Name : scopeId;
+        var full = slotInfo is { Name: { Length: > 0 } } n ? n.Name : proxyName;
         // The number prefix appears only for a positive number. Without one there is a single
         // variant, so no long-form tooltip.
-        var number = scope is { Number: > 0 } n2 ? "№" + n2.Number + " " : "";   // its number, read off the proxy-slot node
+        var number = slotInfo is { Number: > 0 } n2 ? "№" + n2.Number + " " : "";   // its number, read off the proxy-slot node
         if (number.Length <= 0) return new[] { full };
         return new[] { number + full, full };
     }
@@ -198,7 +198,7 @@ public partial class MainWindow : FluentWindow
             vpnLabel = PlateVpnLabels(entry);
             vpnColor = Theme.AccentGreen; plateTint = PlateTint.Green;
             // The country of the assigned node, when it's known.
-            if (_assignment.TryGetValue(entry.Id, out var scopeId) && _proxyGeo.TryGetValue(scopeId, out var geo) && !string.IsNullOrEmpty(geo))
+            if (_assignment.TryGetValue(entry.Id, out var proxyName) && _proxyGeo.TryGetValue(proxyName, out var geo) && !string.IsNullOrEmpty(geo))
                 netLabel = [geo, geo.Split(',')[0].Trim()];
         }
         var blockingLabel = Loc.T("Main_TileBlocking");
@@ -239,9 +239,9 @@ public partial class MainWindow : FluentWindow
         // An active plate shows a small picker mark on its right.
         if (plateActive)
         {
-            var chk = new SymbolIcon { Symbol = SymbolRegular.ChevronDown24, FontSize = 10, Foreground = Theme.AccentGrey, VerticalAlignment = VerticalAlignment.Center };
-            Grid.SetColumn(chk, 1);
-            labelHost.Children.Add(chk);
+            var chevron = new SymbolIcon { Symbol = SymbolRegular.ChevronDown24, FontSize = 10, Foreground = Theme.AccentGrey, VerticalAlignment = VerticalAlignment.Center };
+            Grid.SetColumn(chevron, 1);
+            labelHost.Children.Add(chevron);
         }
         // The bottom margin lifts the plate clear of the NIC and speed strips drawn beneath it.
         var plate = new Border

@@ -214,9 +214,9 @@ public partial class MainWindow : Ui.FluentWindow
         try
         {
             EngineLogStore.ConfigSource = () => _config;
-            var crush = RuleConflicts.Find(_config).Count;
-            IcoLog.Foreground = crush > 0 ? Theme.ConflictIcon : Theme.TextSecondary;
-            BtnLog.ToolTip = crush > 0 ? Loc.T("Log_TipConflicts", crush) : Loc.T("Log_Tip");
+            var conflictCount = RuleConflicts.Find(_config).Count;
+            IcoLog.Foreground = conflictCount > 0 ? Theme.ConflictIcon : Theme.TextSecondary;
+            BtnLog.ToolTip = conflictCount > 0 ? Loc.T("Log_TipConflicts", conflictCount) : Loc.T("Log_Tip");
         }
         catch (Exception ex)
         {
@@ -309,15 +309,15 @@ public partial class MainWindow : Ui.FluentWindow
     }
 
     /// <summary>Байты — в мегабайтах, от 1024 МБ — в гигабайтах, с подписью единицы.</summary>
-    internal static string FormatSpeed(double bytes)
+    internal static string FormatBytes(double bytes)
     {
-        var mbit = bytes / (1024 * 1024);
-        if (mbit >= 1024)
+        var mb = bytes / (1024 * 1024);
+        if (mb >= 1024)
         {
-            var gbit = mbit / 1024;
-            return gbit.ToString(gbit < 10 ? "0.00" : "0.0", System.Globalization.CultureInfo.CurrentCulture) + " " + Loc.T("Main_SpeedGB");
+            var gb = mb / 1024;
+            return gb.ToString(gb < 10 ? "0.00" : "0.0", System.Globalization.CultureInfo.CurrentCulture) + " " + Loc.T("Main_SpeedGB");
         }
-        return mbit.ToString(mbit < 10 ? "0.0" : "0", System.Globalization.CultureInfo.CurrentCulture) + " " + Loc.T("Main_SpeedMB");
+        return mb.ToString(mb < 10 ? "0.0" : "0", System.Globalization.CultureInfo.CurrentCulture) + " " + Loc.T("Main_SpeedMB");
     }
 
     private void OnSourceInitializedHookSizing(object s, EventArgs e)
