@@ -171,8 +171,8 @@ namespace MihomoLauncher.Services
                 foreach (var lnk in Directory.GetFiles(dir, "*.lnk"))
                 {
                     string targetExe = ResolveShortcutTarget(lnk);   // пусто, если разрешить не удалось
-                    bool haveT = !string.IsNullOrEmpty(targetExe);
-                    bool targetOurs = haveT && IsOurs(targetExe) &&
+                    bool hasTarget = !string.IsNullOrEmpty(targetExe);
+                    bool targetOurs = hasTarget && IsOurs(targetExe) &&
                                       targetExe.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
                     // A shortcut whose target cannot be resolved is still removed when its file
                     // name matches.

@@ -62,8 +62,8 @@ namespace MihomoLauncher.Services
                                .Select(x => x.Groups["d"].Value).ToList();
             if (recs.Count > 0)
             {
-                bool edge = recs.All(a => a is "0.0.0.0" or "::" or "127.0.0.1" or "::1");
-                if (edge) { r.Kind = DnsStats.Kind.Stub; r.Why = "заглушка " + recs[0]; }
+                bool allStub = recs.All(a => a is "0.0.0.0" or "::" or "127.0.0.1" or "::1");
+                if (allStub) { r.Kind = DnsStats.Kind.Stub; r.Why = "заглушка " + recs[0]; }
                 else      { r.Why = "сейчас адрес есть"; }            // Known, но НЕ решаем
                 return r;
             }

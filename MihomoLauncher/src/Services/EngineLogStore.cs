@@ -488,10 +488,10 @@ namespace MihomoLauncher.Services
 
         private static bool IsOwnServer(string server)
         {
-            var dsts = MihomoConfigBuilder.LastDirectDnsHosts;
-            if (dsts == null || dsts.Count == 0 || string.IsNullOrEmpty(server)) return false;
+            var ownHosts = MihomoConfigBuilder.LastDirectDnsHosts;
+            if (ownHosts == null || ownHosts.Count == 0 || string.IsNullOrEmpty(server)) return false;
             string s = server.ToLowerInvariant();
-            return dsts.Any(h => !string.IsNullOrEmpty(h) && s.Contains(h.ToLowerInvariant()));
+            return ownHosts.Any(h => !string.IsNullOrEmpty(h) && s.Contains(h.ToLowerInvariant()));
         }
 
         private static string MatchText(EngineLogEntry e)

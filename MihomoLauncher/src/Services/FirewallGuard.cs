@@ -302,9 +302,9 @@ public static class FirewallGuard
         const string mark = SigPrefix;
         var i = text.IndexOf(mark, StringComparison.Ordinal);
         if (i < 0) return "";
-        var freq = text.Substring(i + mark.Length);
-        var chars = freq.IndexOf(' ');
-        return (chars > 0 ? freq.Substring(0, chars) : freq).Trim();
+        var rest = text.Substring(i + mark.Length);
+        var space = rest.IndexOf(' ');
+        return (space > 0 ? rest.Substring(0, space) : rest).Trim();
     }
 
     /* ---------- Установка плана ---------- */

@@ -467,13 +467,13 @@ namespace MihomoLauncher.Services
                         return app.IsBlocking ? "заблокировано («Блокировать»)"
                              : app.KillSwitch ? "заблокировано (кил-свитч)"
                              : "ЗАБЛОКИРОВАНО, хотя кил-свитч выключен";
-                    bool your = target.StartsWith("SUB:", StringComparison.Ordinal);
-                    string reference = your ? target.Substring(4) : target;
+                    bool bySubRules = target.StartsWith("SUB:", StringComparison.Ordinal);
+                    string reference = bySubRules ? target.Substring(4) : target;
                     string card = NicLabelOf(reference);
                     string fixedTo = card != null ? " через карту " + card + (app.LockNic ? " (привязка)" : "") : "";
                     if (IsNicTarget(reference))
                         return "напрямую" + fixedTo;
-                    return (your ? "по правилам подписки «" : "VPN «") + BaseProxyName(reference) + "»" + fixedTo;
+                    return (bySubRules ? "по правилам подписки «" : "VPN «") + BaseProxyName(reference) + "»" + fixedTo;
                 }
                 if (app.IsAllTraffic)
                 {

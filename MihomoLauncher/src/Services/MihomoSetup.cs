@@ -694,15 +694,15 @@ ServiceInstallBatch(exe, workDir) +
             if (image.Length == 0) return true;
             // Each row holds a label, the value from the service command line and the expected
             // value. An empty expected value skips that row.
-            foreach (var pair in new[] { new[] { ServiceExeName, ImageExe(image), ServiceExePath() },
+            foreach (var row in new[] { new[] { ServiceExeName, ImageExe(image), ServiceExePath() },
                                    new[] { "exe", ImageArg(image, "engine"), (cfg?.MihomoExePath ?? "").Trim() },
                                    new[] { "workdir", ImageArg(image, "workdir"), AppConfigStore.ResolveMihomoWorkDir(cfg) },
                                    new[] { "launcher", ImageArg(image, "launcher"), LauncherExePath() } })
             {
-                if (pair[2].Length == 0 || SamePath(pair[1], pair[2])) continue;
+                if (row[2].Length == 0 || SamePath(row[1], row[2])) continue;
                 // For the launcher, a path that differs can still pass if SameLauncher accepts it.
-                if (pair[0] == "launcher" && VersionInfo.SameLauncher(pair[1], pair[2])) continue;
-                reason = pair[0] + " службы=" + pair[1] + " ожидается=" + pair[2];
+                if (row[0] == "launcher" && VersionInfo.SameLauncher(row[1], row[2])) continue;
+                reason = row[0] + " службы=" + row[1] + " ожидается=" + row[2];
                 return false;
             }
             return true;

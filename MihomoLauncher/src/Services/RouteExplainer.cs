@@ -792,18 +792,18 @@ namespace MihomoLauncher.Services
 
         public static Result Explain(AppConfig cfg, string query)
         {
-            Result out1 = new Result();
+            Result result = new Result();
             Live live = Read(cfg);
             if (live == null)
             {
-                out1.Text = Loc.T("Ex_NoConfig");
-                return out1;
+                result.Text = Loc.T("Ex_NoConfig");
+                return result;
             }
             Ctx ctx = new Ctx { Live = live };
             if (!ParseQuery(query, ctx))
             {
-                out1.Text = Loc.T("Ex_BadQuery");
-                return out1;
+                result.Text = Loc.T("Ex_BadQuery");
+                return result;
             }
             StringBuilder sb = new StringBuilder();
             string machineSrv = string.Join(", ", live.Nameserver);
@@ -815,8 +815,8 @@ namespace MihomoLauncher.Services
                 // it.
                 if (live.RouteExclude.Any(c => CidrContains(c, ctx.Ip)))
                 {
-                    out1.Text = Loc.T("Ex_IpExcluded", ctx.Ip);
-                    return out1;
+                    result.Text = Loc.T("Ex_IpExcluded", ctx.Ip);
+                    return result;
                 }
                 sb.AppendLine(Loc.T("Ex_HeadIp", ctx.Ip));
                 sb.AppendLine("   " + Loc.T("Ex_IpSniff"));
@@ -850,8 +850,8 @@ namespace MihomoLauncher.Services
                 {
                     // Counts doubtful branches per process. From the third one on, they are only
                     // counted.
-                    int left; branchesWho.TryGetValue(b.Who, out left); branchesWho[b.Who] = ++left;
-                    if (left > 2) { uncertainExtra++; continue; }
+                    int seen; branchesWho.TryGetValue(b.Who, out seen); branchesWho[b.Who] = ++seen;
+                    if (seen > 2) { uncertainExtra++; continue; }
                 }
                 StringBuilder how = new StringBuilder();
                 how.Append((b.Uncertain ? Loc.T("Ex_Maybe", b.UncertainWhy) + " " : "") + TargetText(live, b.Target));
@@ -895,15 +895,15 @@ namespace MihomoLauncher.Services
 
             if (ctx.Host != null && decisions.Any(b => IsDirect(b.Target)))
             {
-                out1.Host = ctx.Host;
-                out1.DirectIsOwn = live.DirectNs.Count > 0;
+                result.Host = ctx.Host;
+                result.DirectIsOwn = live.DirectNs.Count > 0;
                 // Prefer direct-nameserver. Without it, the machine's nameservers are used, except
                 // "system".
-                out1.DirectServers = out1.DirectIsOwn ? live.DirectNs
+                result.DirectServers = result.DirectIsOwn ? live.DirectNs
                     : live.Nameserver.Where(n => n != "system").ToList();
             }
-            out1.Text = sb.ToString().TrimEnd();
-            return out1;
+            result.Text = sb.ToString().TrimEnd();
+            return result;
         }
 
         private static bool ParseQuery(string query, Ctx ctx)
@@ -1051,9 +1051,9 @@ namespace MihomoLauncher.Services
             string final = live.Rules.LastOrDefault() ?? "MATCH,DIRECT";
             // A SUB-RULE on TCP or UDP catches all traffic. When present, the rest is described by
             // its set, not by the final MATCH.
-            string resolverOnly = live.Rules.FirstOrDefault(r => r.StartsWith("SUB-RULE,(OR,((NETWORK,TCP),(NETWORK,UDP)))", StringComparison.Ordinal));
-            if (resolverOnly != null)
-                sb.AppendLine("• " + Loc.T("Dns_SumRestSub", SplitTop(resolverOnly, ',').Last().Trim()));
+            string catchAllSubRule = live.Rules.FirstOrDefault(r => r.StartsWith("SUB-RULE,(OR,((NETWORK,TCP),(NETWORK,UDP)))", StringComparison.Ordinal));
+            if (catchAllSubRule != null)
+                sb.AppendLine("• " + Loc.T("Dns_SumRestSub", SplitTop(catchAllSubRule, ',').Last().Trim()));
             else
                 sb.AppendLine("• " + (IsDirect(SplitTop(final, ',').Skip(1).FirstOrDefault()) ? Loc.T("Dns_SumRestDirect") : Loc.T("Dns_SumRestVpn")));
 
@@ -1065,7 +1065,7 @@ namespace MihomoLauncher.Services
                 List<string> bits = SplitTop(raw, ',');
                 if (bits.Count == 0) continue;
                 string type = bits[0].Trim().ToUpperInvariant();
-                if (type == "MATCH") { if (resolverOnly == null && bits.Count > 1) catchAll = bits[1].Trim(); continue; }
+                if (type == "MATCH") { if (catchAllSubRule == null && bits.Count > 1) catchAll = bits[1].Trim(); continue; }
                 if (type == "SUB-RULE" && bits.Count >= 3)
                 {
                     // Условие SUB-RULE уводит подходящий трафик в свой набор правил.
@@ -1080,9 +1080,9 @@ namespace MihomoLauncher.Services
             }
             // "SUB" is not a direct target, so app rules that fall through to the catch-all are
             // not counted as direct.
-            if (resolverOnly != null) catchAll = "SUB";
+            if (catchAllSubRule != null) catchAll = "SUB";
 
-            List<string> tunnel = new List<string>();
+            List<string> directApps = new List<string>();
             foreach (AppEntry app in cfg?.Apps ?? new List<AppEntry>())
             {
                 if (app == null || app.IsAllTraffic) continue;
@@ -1092,9 +1092,9 @@ namespace MihomoLauncher.Services
                 MihomoConfigBuilder.AddAppRules(rs, app, "?");
                 // An app is listed if any one of its rules ends up going direct.
                 bool direct = rs.Any(r => IsDirect(effective.TryGetValue(r.Type + "," + r.Value, out string t) ? t : catchAll));
-                if (direct && !string.IsNullOrWhiteSpace(app.Name)) tunnel.Add(app.Name);
+                if (direct && !string.IsNullOrWhiteSpace(app.Name)) directApps.Add(app.Name);
             }
-            if (tunnel.Count > 0) sb.AppendLine("• " + Loc.T("Dns_SumTiles", string.Join(", ", tunnel.Distinct())));
+            if (directApps.Count > 0) sb.AppendLine("• " + Loc.T("Dns_SumTiles", string.Join(", ", directApps.Distinct())));
 
             foreach (KeyValuePair<string, List<string>> kv in live.SubRules)
             {

@@ -36,7 +36,7 @@ namespace MihomoLauncher.Services
         {
             try
             {
-                int byName = 0;
+                int byAddress = 0;
                 foreach (var ni in NetworkInterface.GetAllNetworkInterfaces())
                 {
                     // Interfaces that are down, or whose IP or IPv4 properties throw, are skipped,
@@ -54,13 +54,13 @@ namespace MihomoLauncher.Services
                         return idx;   // 指定接口名的匹配最可靠
 
                     // Only the first interface holding TunAddress is kept.
-                    if (byName == 0)
+                    if (byAddress == 0)
                         foreach (var ua in props.UnicastAddresses)
                             if (ua.Address.AddressFamily == AddressFamily.InterNetwork &&
                                 ua.Address.ToString().Equals(TunAddress, StringComparison.Ordinal))
-                            { byName = idx; break; }
+                            { byAddress = idx; break; }
                 }
-                return byName;
+                return byAddress;
             }
             catch (Exception ex)
             {

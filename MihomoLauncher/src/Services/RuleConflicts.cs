@@ -81,12 +81,12 @@ namespace MihomoLauncher.Services
                 }
 
                 // 按值分桶，避免两两比较
-                var setBykey = new Dictionary<string, List<Item>>(StringComparer.Ordinal); // DOMAIN-SUFFIX
-                var domBykey = new Dictionary<string, List<Item>>(StringComparer.Ordinal); // DOMAIN
+                var suffixBuckets = new Dictionary<string, List<Item>>(StringComparer.Ordinal); // DOMAIN-SUFFIX
+                var domainBuckets = new Dictionary<string, List<Item>>(StringComparer.Ordinal); // DOMAIN
                 foreach (var it in items.Where(i => i.Site))
                 {
-                    if (it.Type == "DOMAIN-SUFFIX") Bucket(setBykey, it.Value).Add(it);
-                    else if (it.Type == "DOMAIN") Bucket(domBykey, it.Value).Add(it);
+                    if (it.Type == "DOMAIN-SUFFIX") Bucket(suffixBuckets, it.Value).Add(it);
+                    else if (it.Type == "DOMAIN") Bucket(domainBuckets, it.Value).Add(it);
                 }
                 foreach (var it in items.Where(i => i.Site && (i.Type == "DOMAIN-SUFFIX" || i.Type == "DOMAIN")))
                 {
@@ -95,7 +95,7 @@ namespace MihomoLauncher.Services
                     foreach (var node in SelfAndParents(it.Value))
                     {
                         List<Item> hits;
-                        if (setBykey.TryGetValue(node, out hits))
+                        if (suffixBuckets.TryGetValue(node, out hits))
                             foreach (var o in hits)
                                 if (!ReferenceEquals(o, it) && !ReferenceEquals(o.Tile, it.Tile))
                                 {
@@ -108,19 +108,19 @@ namespace MihomoLauncher.Services
                     }
                     // 完全相同的 DOMAIN
                     List<Item> domHits;
-                    if (it.Type == "DOMAIN" && domBykey.TryGetValue(it.Value, out domHits))
+                    if (it.Type == "DOMAIN" && domainBuckets.TryGetValue(it.Value, out domHits))
                         foreach (var o in domHits)
                             if (!ReferenceEquals(o, it) && !ReferenceEquals(o.Tile, it.Tile))
                                 Add(it, o, ConflictKind.Same);
                 }
 
                 // DOMAIN-KEYWORD：数量少，直接逐条比较
-                var royal = items.Where(i => i.Site && (i.Type == "DOMAIN-SUFFIX" || i.Type == "DOMAIN")).ToList();
+                var domainItems = items.Where(i => i.Site && (i.Type == "DOMAIN-SUFFIX" || i.Type == "DOMAIN")).ToList();
                 // Whitespace-only keywords trim to empty and would be contained in every domain,
                 // so they are excluded.
                 foreach (var k in items.Where(i => i.Site && i.Type == "DOMAIN-KEYWORD" && i.Value.Length > 0))
                 {
-                    foreach (var s in royal)
+                    foreach (var s in domainItems)
                         if (!ReferenceEquals(s.Tile, k.Tile) && k.Order < s.Order && s.Value.Contains(k.Value))
                             Add(k, s, ConflictKind.Keyword);   // 靠前的关键字吃掉包含它的域名规则
                     foreach (var o in items.Where(i => i.Site && i.Type == "DOMAIN-KEYWORD" && !ReferenceEquals(i.Tile, k.Tile) && i.Value == k.Value))

@@ -65,8 +65,7 @@ namespace MihomoLauncher.Services
                 {
                     return;
                 }
-                System.Windows.Forms.Screen s = System.Windows.Forms.Screen.FromHandle(h);
-                Rectangle area = s.WorkingArea;
+                Rectangle area = System.Windows.Forms.Screen.FromHandle(h).WorkingArea;
                 RECT r;
                 if (!GetWindowRect(h, out r))
                 {

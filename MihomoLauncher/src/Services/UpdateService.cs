@@ -213,8 +213,8 @@ namespace MihomoLauncher.Services
                 if (File.Exists(target) && (DateTime.UtcNow - File.GetLastWriteTimeUtc(target)).TotalDays < 90)
                     return false;
 
-                var gs = TorvelioApi.ParseJson(await TorvelioApi.GetStringAsync("https://api.torvelio.example/geo/manifest.json", 30, ct).ConfigureAwait(false));
-                string want = TorvelioApi.Str(TorvelioApi.Obj(TorvelioApi.Obj(TorvelioApi.Obj(gs, "geolite2"), "files"), "GeoLite2-ASN.mmdb"), "sha256");
+                var geoManifest = TorvelioApi.ParseJson(await TorvelioApi.GetStringAsync("https://api.torvelio.example/geo/manifest.json", 30, ct).ConfigureAwait(false));
+                string want = TorvelioApi.Str(TorvelioApi.Obj(TorvelioApi.Obj(TorvelioApi.Obj(geoManifest, "geolite2"), "files"), "GeoLite2-ASN.mmdb"), "sha256");
                 var bytes = await TorvelioApi.GetBytesAsync("https://api.torvelio.example/geo/GeoLite2-ASN.mmdb", 300, ct).ConfigureAwait(false);
                 if (want.Length > 0 && !string.Equals(TorvelioApi.Sha256(bytes), want, StringComparison.OrdinalIgnoreCase))
                 {

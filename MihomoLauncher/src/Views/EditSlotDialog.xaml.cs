@@ -107,7 +107,7 @@ namespace MihomoLauncher.Views
             var lines = Lines(TxtValue.Text);
             var infos = lines.Select(KindOf).ToList();
             // The interval panel appears as soon as any recognised line is a subscription.
-            bool allSubs = infos.Any(i => i.Ok && i.Kind == VpnSlotKind.ClashSub);
+            bool anySub = infos.Any(i => i.Ok && i.Kind == VpnSlotKind.ClashSub);
 
             if (lines.Count == 0)
             {
@@ -147,7 +147,7 @@ namespace MihomoLauncher.Views
                 PnlName.Visibility = _editing == null ? Visibility.Collapsed : Visibility.Visible;
             }
 
-            PnlInterval.Visibility = allSubs ? Visibility.Visible : Visibility.Collapsed;
+            PnlInterval.Visibility = anySub ? Visibility.Visible : Visibility.Collapsed;
             // Кнопки подписки показываем только при редактировании сохранённой подписки
             // с неизменённой ссылкой. Вставленную ссылку на подписку ещё нужно сохранить.
             PnlSubButtons.Visibility = ShowSubscription != null && _editing != null
@@ -199,14 +199,14 @@ namespace MihomoLauncher.Views
                 await OverlayDialog.MessageAsync(this, Loc.T("Slot_NotFilled"), Loc.T("Slot_NeedValue"), "OK"); TxtValue.Focus(); return;
             }
             // При редактировании - только одно значение: иначе оно просто потерялось бы,
-            // а пользователь думал, что сохранилось (2026.04.6).
+            // а пользователь думал, что сохранилось.
             if (_editing != null && lines.Count > 1)
             {
                 await OverlayDialog.MessageAsync(this, Loc.T("Slot_NotFilled"), Loc.T("Slot_OneWhenEditing"), "OK"); TxtValue.Focus(); return;
             }
             var infos = lines.Select(KindOf).ToList();
             // Неузнанные строки не игнорируем: иначе они незаметно пропадали, а пользователь
-            // думал, что всё сохранилось (2026.04.6). Проверяем ДО построения результатов.
+            // думал, что всё сохранилось. Проверяем ДО построения результатов.
             var bad = lines.Where((l, i) => !infos[i].Ok).ToList();
             if (bad.Count > 0)
             {

@@ -160,7 +160,7 @@ namespace MihomoLauncher.Views
             _mode = mode;
             // Запись списков в конфиг идёт через тот же writer, что и кнопки в окне настроек
             // (проверка файла, WriteLock, WriteAll, обновление правил) — один путь записи на всё.
-            _commit = commit ?? (Func<Func<Task>, Task>)(async change => { await change(); AppConfigStore.Save(_cfg); });
+            _commit = commit ?? (async change => { await change(); AppConfigStore.Save(_cfg); });
             DataContext = this;
 
             var isVpn = mode == Mode.Vpn;
@@ -242,7 +242,7 @@ namespace MihomoLauncher.Views
             parent.Children.Add(_slotsCover);
         }
 
-        // С 3.0 список вариантов с подписками содержит секреты: без пароля он не открывается
+        // Список вариантов с подписками содержит секреты: без пароля он не открывается
         private async Task<bool> RequireVpnListAsync()
         {
             // If the password prompt is declined, the method returns false and callers stop. The

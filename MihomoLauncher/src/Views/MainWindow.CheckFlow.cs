@@ -111,15 +111,15 @@ public partial class MainWindow : FluentWindow
                 _parsedProxy[parsed.ProxyName] = parsed;
 
                 // Only apps that have not yet tried this slot in the current pass take part.
-                var nicGroup = unconnected.Where(a => !(a.DisabledVpnSlotIds?.Contains(slot.Id) ?? false)
+                var untried = unconnected.Where(a => !(a.DisabledVpnSlotIds?.Contains(slot.Id) ?? false)
                     && (!tried.TryGetValue(a.Id, out var ts) || !ts.Contains(slot.Id))).ToList();
-                if (nicGroup.Count == 0) continue;
+                if (untried.Count == 0) continue;
                 // These apps are marked before the reload and node wait, so a failure there still
                 // counts as tried.
-                foreach (var a in nicGroup) TriedFor(a).Add(slot.Id);
+                foreach (var a in untried) TriedFor(a).Add(slot.Id);
 
                 // Apps without a NIC key group under "", which is turned back into null below.
-                var nicGroups = nicGroup.GroupBy(a => MihomoConfigBuilder.NicKey(a) ?? "").ToList();
+                var nicGroups = untried.GroupBy(a => MihomoConfigBuilder.NicKey(a) ?? "").ToList();
                 foreach (var g in nicGroups)
                 {
                     var apps = g.ToList();

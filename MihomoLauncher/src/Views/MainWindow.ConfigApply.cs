@@ -41,17 +41,17 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
 		}
 	}
 	private async void OnCheck(object sender, RoutedEventArgs e) {
-		bool changed2 = false;
+		bool changed = false;
 		bool hasEnabledVpn = System.Linq.Enumerable.Any(_config.Apps ?? new System.Collections.Generic.List<AppEntry>(), (AppEntry a) => a != null && a.RequiresVpn && !a.IsAllTraffic);
 		foreach (AppEntry app in _config.Apps ?? new System.Collections.Generic.List<AppEntry>()) {
 			// Turns AutoConnect on for VPN rules, except those in _workingApps. All-traffic rules
 			// are included only when there is no other VPN rule.
 			if (app != null && app.RequiresVpn && (!app.IsAllTraffic || !hasEnabledVpn) && !app.AutoConnect && !_workingApps.Contains(app.Id)) {
 				app.AutoConnect = true;
-				changed2 = true;
+				changed = true;
 			}
 		}
-		if (changed2) {
+		if (changed) {
 			SaveRuleSwitches("connect-all");
 		}
 		await RunCheckFlowAsync(NodeUpWaitSeconds, true);
@@ -97,16 +97,16 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
 			// wins.
 			Dictionary<string, StoreApp> byFamily = System.Linq.Enumerable.ToDictionary(System.Linq.Enumerable.GroupBy(installed, (StoreApp a) => a.Family, System.StringComparer.OrdinalIgnoreCase), (System.Linq.IGrouping<string, StoreApp> g) => g.Key, (System.Linq.IGrouping<string, StoreApp> g) => System.Linq.Enumerable.First(g), System.StringComparer.OrdinalIgnoreCase);
 			bool changed = false;
-			foreach (RuleProgram p2 in candidates) {
-				string text = StoreApps.FamilyFromPath(p2.Path);
-				if (!string.IsNullOrEmpty(text) && byFamily.TryGetValue(text, out var value)) {
-					if (p2.Aumid != value.Aumid) {
-						p2.Aumid = value.Aumid;
+			foreach (RuleProgram program in candidates) {
+				string family = StoreApps.FamilyFromPath(program.Path);
+				if (!string.IsNullOrEmpty(family) && byFamily.TryGetValue(family, out var storeApp)) {
+					if (program.Aumid != storeApp.Aumid) {
+						program.Aumid = storeApp.Aumid;
 						changed = true;
 					}
 					// The path is replaced only when the query reported an exe.
-					if (!string.IsNullOrEmpty(value.Exe) && p2.Path != value.Exe) {
-						p2.Path = value.Exe;
+					if (!string.IsNullOrEmpty(storeApp.Exe) && program.Path != storeApp.Exe) {
+						program.Path = storeApp.Exe;
 						changed = true;
 					}
 				}
@@ -140,9 +140,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
 			}
 			bool changed = false;
 			foreach (RuleSite site in due) {
-				RuleSite s = site;
 				try {
-					await System.Threading.Tasks.Task.Run(() => ClashRuleService.RefreshAsync(s)).ConfigureAwait(continueOnCapturedContext: true);
+					await System.Threading.Tasks.Task.Run(() => ClashRuleService.RefreshAsync(site)).ConfigureAwait(continueOnCapturedContext: true);
 					// A failing site is skipped. One success is enough to save and reapply.
 					changed = true;
 				}
@@ -248,7 +247,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
 		System.Collections.Generic.HashSet<string> liveProxyNames = new System.Collections.Generic.HashSet<string>(_assignment.Values);
 		// Only proxies still referenced by some assignment go into the config, even if the caller
 		// passed more.
-		List<ParsedProxy> providers = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(usedProxies, (ParsedProxy p) => liveProxyNames.Contains(p.ProxyName)));
+		List<ParsedProxy> liveProxies = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(usedProxies, (ParsedProxy p) => liveProxyNames.Contains(p.ProxyName)));
 		// Must be computed before RememberAppliedAssignment below, which overwrites the snapshot
 		// this compares against.
 		List<AppEntry> moved = MovedSinceLastApply();
@@ -259,7 +258,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
 		}
 		List<RuleDef> rules = BuildVpnRules(vpnApps, _assignment);
 		try {
-			bool changed = _mihomo.WriteConfig(MihomoConfigBuilder.Build(_config, providers, rules));
+			bool changed = _mihomo.WriteConfig(MihomoConfigBuilder.Build(_config, liveProxies, rules));
 			if (changed || force) {
 				System.Threading.Tasks.Task<bool> applied = _mihomo.ReloadAsync(System.Threading.CancellationToken.None, reason ?? "применение правил");
 				if (moved.Count > 0) {
@@ -290,8 +289,8 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow {
 			if (app == null || string.IsNullOrEmpty(app.Id)) {
 				continue;
 			}
-			string now = (_assignment.TryGetValue(app.Id, out var value) ? value : null);
-			string applied = (_appliedAssignment.TryGetValue(app.Id, out var value2) ? value2 : null);
+			string now = (_assignment.TryGetValue(app.Id, out var nowProxy) ? nowProxy : null);
+			string applied = (_appliedAssignment.TryGetValue(app.Id, out var appliedProxy) ? appliedProxy : null);
 			// An app counts as moved when its proxy changed, or when it gained or lost a proxy.
 			// Unassigned both before and now does not count.
 			if ((applied != null || now != null) && !string.Equals(applied, now, System.StringComparison.Ordinal)) {

@@ -69,7 +69,7 @@ namespace MihomoLauncher.Views
 
             InitStats();
 
-            _retryTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(90) };
+            _retryTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(RuleRetryPeriodSeconds) };
             _retryTimer.Tick += RetryTick;
             _retryTimer.Start();
 

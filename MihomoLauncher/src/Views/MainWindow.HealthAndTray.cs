@@ -452,8 +452,7 @@ public partial class MainWindow : FluentWindow
                 try { EngineShutdown.Stop(_config); }
                 catch (Exception ex) { Log.Error("safemode-end", ex); }
             });
-            // The 60 appears only in the log text.
-            Log.Info("Безопасный режим: движок остановлен по таймеру (" + 60 + " с).");
+            Log.Info("Безопасный режим: движок остановлен по таймеру (" + KillPeriodSeconds + " с).");
             StatusFoot.Text = Loc.T("Main_KillTimerKilled");
         }
         catch (Exception ex) { Log.Error("safemode-kill", ex); }
@@ -471,14 +470,14 @@ public partial class MainWindow : FluentWindow
         {
             KillCountdown.Text = FormatMmSs(_killSecondsLeft);
             KillLabel.Text = Loc.T("Main_KillTimerLabel");
-            var asPair = _config?.RemoteDesktopSafeMode == true;
-            var vis = asPair ? Visibility.Visible : Visibility.Collapsed;
+            var safeMode = _config?.RemoteDesktopSafeMode == true;
+            var vis = safeMode ? Visibility.Visible : Visibility.Collapsed;
             // Height is recalculated only when the countdown's visibility actually changes.
             if (KillCountdown.Visibility != vis)
             {
                 KillCountdown.Visibility = vis;
                 // The label is hidden while the countdown shows, or when only top icons are shown.
-                KillLabel.Visibility = (asPair || _topIconsOnly) ? Visibility.Collapsed : Visibility.Visible;
+                KillLabel.Visibility = (safeMode || _topIconsOnly) ? Visibility.Collapsed : Visibility.Visible;
                 RecalcHeight();
             }
         }

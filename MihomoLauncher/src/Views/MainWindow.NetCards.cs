@@ -12,8 +12,8 @@ using System.Windows.Shapes;
 using MihomoLauncher.Models;
 using MihomoLauncher.Services;
 using Wpf.Ui.Controls;
-using WFButton = System.Windows.Controls.Button;
-using WFApplication = System.Windows.Application;
+using WpfButton = System.Windows.Controls.Button;
+using WpfApplication = System.Windows.Application;
 using TextBlock = System.Windows.Controls.TextBlock;
 
 namespace MihomoLauncher.Views
@@ -360,9 +360,9 @@ namespace MihomoLauncher.Views
         {
             // Only the trailing digits of the name are kept. For example, "Ethernet 2" gives the
             // kind plus " 2", and "Wi-Fi" gives the kind alone.
-            string name = new string((c?.Name ?? "").Reverse().TakeWhile(char.IsDigit).Reverse().ToArray());
+            string digits = new string((c?.Name ?? "").Reverse().TakeWhile(char.IsDigit).Reverse().ToArray());
             string kind = Loc.T(c != null && c.Wireless ? "Main_NicWifi" : "Main_NicEthernet");
-            return name.Length > 0 ? kind + " " + name : kind;
+            return digits.Length > 0 ? kind + " " + digits : kind;
         }
 
         private static string NicStateText(NetCard c) =>

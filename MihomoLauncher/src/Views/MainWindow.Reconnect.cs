@@ -114,15 +114,15 @@ public partial class MainWindow
                 await ShowEngineFailureAsync(Loc.T("Main_EngineNotRunningTitle")).ConfigureAwait(true);
                 return;
             }
-            var others = _config.Apps.Where(a => a.RequiresVpn).ToList();
-            var otherIds = new HashSet<string>(all.Select(s => s.Id));
-            var engineExe = LauncherProcessName();
-            var forcedId = EffectiveForcedSlot(entry, otherIds);
+            var vpnApps = _config.Apps.Where(a => a.RequiresVpn).ToList();
+            var enabledSlotIds = new HashSet<string>(all.Select(s => s.Id));
+            var launcherPname = LauncherProcessName();
+            var forcedId = EffectiveForcedSlot(entry, enabledSlotIds);
             // The explicit onlySlotId wins, then the forced slot, then the rule order. If
             // onlySlotId matches no enabled slot, the hunt is empty and only the final layout is
             // applied.
             var hunt = !string.IsNullOrEmpty(onlySlotId) ? all.Where(s => s.Id == onlySlotId).ToList()
-                : string.IsNullOrEmpty(forcedId) ? RuleSlotOrder(entry, all) : all.Where(s => OrderMatches(s, forcedId)).ToList();
+                : string.IsNullOrEmpty(forcedId) ? RuleSlotOrder(entry, all) : all.Where(s => IsForcedSlot(s, forcedId)).ToList();
             var nic = MihomoConfigBuilder.NicKey(entry);
             // A variant we just saw drop the link is left out of the hunt rather than being rebuilt, probed and
             // left to fail again. Only applies to an app without a NIC key, and never when it would leave the
@@ -155,10 +155,10 @@ public partial class MainWindow
                 var proxies = CurrentAssignedProxies();
                 // Avoids adding the same proxy twice when it is already assigned to another app.
                 if (!proxies.Any(q => SameProxy(q, parsed))) { proxies.Add(parsed); }
-                var rules = BuildVpnRules(others, _assignment, new List<AppEntry> { entry }, parsed.ProxyName);
+                var rules = BuildVpnRules(vpnApps, _assignment, new List<AppEntry> { entry }, parsed.ProxyName);
                 // Scope this probe to the target app so unrelated devices don't influence selection —
                 // exactly like the automatic cycle does.
-                rules.Insert(0, new RuleDef("PROCESS-NAME", engineExe, parsed.ProxyName)
+                rules.Insert(0, new RuleDef("PROCESS-NAME", launcherPname, parsed.ProxyName)
                 {
                     Raw = true,
                     Probe = true,
@@ -230,8 +230,8 @@ public partial class MainWindow
             _reconnectingId = null;
             // An app switched off while the hunt was cancelled gets the final layout applied and its open
             // connections closed, unless disconnect-all has reset the check.
-            var stoppedWhileAirGapped = !entry.AutoConnect && ct.IsCancellationRequested && _hasChecked;
-            if (stoppedWhileAirGapped)
+            var switchedOffWhileCancelled = !entry.AutoConnect && ct.IsCancellationRequested && _hasChecked;
+            if (switchedOffWhileCancelled)
             {
                 try { ApplyFinalConfig(CurrentAssignedProxies()); }
                 catch (Exception ex) { Log.Error("reconnect-stopped", ex); }
@@ -239,7 +239,7 @@ public partial class MainWindow
             }
             // A cancelled hunt leaves the state to whoever cancelled it, unless the app was
             // switched off.
-            if (!ct.IsCancellationRequested || stoppedWhileAirGapped)
+            if (!ct.IsCancellationRequested || switchedOffWhileCancelled)
             {
                 SetState(UiState.Done);
                 // The footer is blank on success or when the app was switched off.
@@ -255,7 +255,7 @@ public partial class MainWindow
     }
 
     /// <summary>The slot a rule is pinned to: the hunt then tries that slot alone.</summary>
-    private static bool OrderMatches(VpnSlot s, string forcedId) => s != null && s.Id == forcedId;
+    private static bool IsForcedSlot(VpnSlot s, string forcedId) => s != null && s.Id == forcedId;
 
     /// <summary>Two parsed slots are one engine proxy when they carry the same proxy name.</summary>
     private static bool SameProxy(ParsedProxy a, ParsedProxy b) => a != null && b != null && a.ProxyName == b.ProxyName;

@@ -391,13 +391,13 @@ namespace MihomoLauncher.Views
         private string TileVpnLabel(AppEntry e)
         {
             if (e == null) return "";
-            if (e.RequiresVpn && _assignment.TryGetValue(e.Id, out var sid))
+            if (e.RequiresVpn && _assignment.TryGetValue(e.Id, out var proxyName))
             {
-                _proxySlot.TryGetValue(sid, out var info);
+                _proxySlot.TryGetValue(proxyName, out var info);
                 // A slot number is shown only when positive, and the name falls back to the raw
                 // slot id.
                 var num = info != null && info.Number > 0 ? $"№{info.Number} " : "";
-                var name = info != null && !string.IsNullOrEmpty(info.Name) ? info.Name : sid;
+                var name = info != null && !string.IsNullOrEmpty(info.Name) ? info.Name : proxyName;
                 return $"🛡 {num}{name}";
             }
             // A VPN tile without an assigned slot gets an empty label.
@@ -425,7 +425,7 @@ namespace MihomoLauncher.Views
 
             var border = new Border
             {
-                Width = 112,
+                Width = TileSizePx,
                 Height = TileHeight,
                 Margin = new Thickness(3.5),
                 CornerRadius = new CornerRadius(9),

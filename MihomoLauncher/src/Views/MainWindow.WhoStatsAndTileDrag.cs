@@ -84,8 +84,8 @@ public partial class MainWindow
         {
             Width = BadgeWidth,
             Height = 17,
-            Background = (Brush)Theme.ChipBg,
-            BorderBrush = (Brush)Theme.CardBorder,
+            Background = Theme.ChipBg,
+            BorderBrush = Theme.CardBorder,
             BorderThickness = new WThickness(1),
             CornerRadius = new CornerRadius(4),
             VerticalAlignment = VerticalAlignment.Center,
@@ -94,7 +94,7 @@ public partial class MainWindow
                 Text = iso ?? "",
                 FontSize = 10,
                 FontWeight = FontWeights.Bold,
-                Foreground = (Brush)Theme.TextPrimary,
+                Foreground = Theme.TextPrimary,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
             },
@@ -104,8 +104,8 @@ public partial class MainWindow
     private static Border Pane(UIElement child, WThickness padding)
         => new()
         {
-            Background = (Brush)Theme.BadgeNeutralBg,
-            BorderBrush = (Brush)Theme.BadgeNeutralBorder,
+            Background = Theme.BadgeNeutralBg,
+            BorderBrush = Theme.BadgeNeutralBorder,
             BorderThickness = new WThickness(1),
             CornerRadius = new CornerRadius(8),
             Padding = padding,
@@ -117,7 +117,7 @@ public partial class MainWindow
         // Заголовок панели: полужирный, регистр — обычный без CAPS.
         FontSize = 12.5,
         FontWeight = FontWeights.SemiBold,
-        Foreground = (Brush)Theme.TextPrimary,
+        Foreground = Theme.TextPrimary,
         Margin = new WThickness(6, 2, 6, 6),
         TextTrimming = TextTrimming.CharacterEllipsis,
     };
@@ -141,7 +141,7 @@ public partial class MainWindow
             FontSize = 12.5,
             TextAlignment = TextAlignment.Right,
             VerticalAlignment = VerticalAlignment.Center,
-            Foreground = (Brush)Theme.TextPrimary,
+            Foreground = Theme.TextPrimary,
         };
         Typography.SetNumeralAlignment(t, FontNumeralAlignment.Tabular);
         return t;
@@ -296,7 +296,7 @@ public partial class MainWindow
             {
                 Text = titles[i],
                 FontSize = 11.5,
-                Foreground = (Brush)Theme.TextSecondary,
+                Foreground = Theme.TextSecondary,
                 VerticalAlignment = VerticalAlignment.Center,
                 TextAlignment = i < rightFrom ? TextAlignment.Left : TextAlignment.Right,
                 TextTrimming = TextTrimming.CharacterEllipsis, // узкие колонки — «…», не сжатие шрифтом
@@ -469,10 +469,10 @@ public partial class MainWindow
         if (proxies.Count > 0)
         {
             StatsPing.Children.Add(new Wpf.Ui.Controls.SymbolIcon { Symbol = Wpf.Ui.Controls.SymbolRegular.TopSpeed24, FontSize = 14,
-                Foreground = (Brush)Theme.TextSecondary, Margin = new WThickness(0, 0, 6, 0),
+                Foreground = Theme.TextSecondary, Margin = new WThickness(0, 0, 6, 0),
                 VerticalAlignment = VerticalAlignment.Center });
             StatsPing.Children.Add(new TextBlock { Text = Loc.T("Main_StatsPing"), FontSize = 12.5,
-                Foreground = (Brush)Theme.TextSecondary, Margin = new WThickness(0, 0, 8, 0),
+                Foreground = Theme.TextSecondary, Margin = new WThickness(0, 0, 8, 0),
                 VerticalAlignment = VerticalAlignment.Center });
             for (var i = 0; i < proxies.Count; i++)
                 StatsPing.Children.Add(PingChip(proxies[i], i < proxies.Count - 1));
@@ -508,10 +508,10 @@ public partial class MainWindow
             : ms.Value < 400 ? Theme.AccentGreen
             : ms.Value < 1000 ? Theme.AccentAmber : Theme.AccentRed;
         var tb = new TextBlock { FontSize = 12.5, VerticalAlignment = VerticalAlignment.Center };
-        tb.Inlines.Add(new System.Windows.Documents.Run(slot + " ") { Foreground = (Brush)Theme.TextSecondary });
+        tb.Inlines.Add(new System.Windows.Documents.Run(slot + " ") { Foreground = Theme.TextSecondary });
         tb.Inlines.Add(new System.Windows.Documents.Run(ping) { Foreground = fg, FontWeight = FontWeights.SemiBold });
         if (separator)
-            tb.Inlines.Add(new System.Windows.Documents.Run("   ·   ") { Foreground = (Brush)Theme.TextMuted });
+            tb.Inlines.Add(new System.Windows.Documents.Run("   ·   ") { Foreground = Theme.TextMuted });
         return tb;
     }
 
@@ -576,11 +576,11 @@ public partial class MainWindow
             var p = e.GetPosition(_dragPanel!);
             _dragGhost?.MoveTo(p - _dragGrab);
             // Над вкладкой — бросок на неё, иначе раздвигаем плиты внутри текущей.
-            var slot = TabUnder(e);
-            SetTabDrop(slot);
+            var tab = TabUnder(e);
+            SetTabDrop(tab);
             // While hovering a tab, the hole stays where it was, so cancelling over a tab keeps
             // the order.
-            if (slot == null) MoveHoleToward(p); // над вкладкой порядок плит не трогаем
+            if (tab == null) MoveHoleToward(p); // над вкладкой порядок плит не трогаем
             e.Handled = true;
             return;
         }

@@ -247,7 +247,7 @@ namespace MihomoLauncher.Services
         {
             var result = new List<NetCard>();
             // Adapters handles its own WMI errors, so it is called outside this try.
-            var registry = Adapters();   // Name, MediaType for disabled ones (MSFT_NetAdapter)
+            var adapters = Adapters();   // Name, MediaType for disabled ones (MSFT_NetAdapter)
             try
             {
                 foreach (var n in NetworkInterface.GetAllNetworkInterfaces())
@@ -259,8 +259,8 @@ namespace MihomoLauncher.Services
                                  || n.NetworkInterfaceType == NetworkInterfaceType.FastEthernetFx
                                  || n.NetworkInterfaceType == NetworkInterfaceType.Ethernet3Megabit;
                     if (!wireless && !ethernet) continue;      // software, cellular, Bluetooth, tunnel
-                    string group = n.Description + " " + n.Name;
-                    if (VirtualMarks.Any(m => group.IndexOf(m, StringComparison.OrdinalIgnoreCase) >= 0)) continue;
+                    string txt = n.Description + " " + n.Name;
+                    if (VirtualMarks.Any(m => txt.IndexOf(m, StringComparison.OrdinalIgnoreCase) >= 0)) continue;
                     bool up = n.OperationalStatus == OperationalStatus.Up;
                     bool gw = false;
                     try { gw = up && n.GetIPProperties().GatewayAddresses
@@ -273,7 +273,7 @@ namespace MihomoLauncher.Services
             catch (Exception ex) { Log.Error("netcards", ex); }
             // Disabled NICs are not listed by NetworkInterface; physical ones are added
             // from MSFT_NetAdapter so they can still be shown and chosen.
-            foreach (var a in registry)
+            foreach (var a in adapters)
                 if (a.Disabled && a.Physical && !result.Any(c => string.Equals(c.Name, a.Name, StringComparison.OrdinalIgnoreCase)))
                 {
                     string g = a.Description + " " + a.Name;
@@ -360,7 +360,7 @@ namespace MihomoLauncher.Services
     /// Public IP of a NIC — an HTTPS request to "/me" sent over that card.
     /// The socket is bound to the card's address and pinned to it with IP_UNICAST_IF,
     /// so the route table does not choose another NIC.
-    /// The server address is resolved by the system DNS and, failing that, through mihom.
+    /// The server address is resolved by the system DNS and, failing that, through mihomo.
     public static partial class NicIpLookup
     {
         /// <summary>
@@ -405,7 +405,7 @@ namespace MihomoLauncher.Services
             catch { return null; }
         }
 
-        // 198.18.0.0/15 is the fake-IP range handed out by mihom's DNS;
+        // 198.18.0.0/15 is the fake-IP range handed out by mihomo's DNS;
         // such answers are not real server addresses.
         static bool IsFake(IPAddress a)
         {
@@ -413,7 +413,7 @@ namespace MihomoLauncher.Services
             return b.Length == 4 && b[0] == 198 && (b[1] == 18 || b[1] == 19);
         }
 
-        /// Addresses of the lookup server: system DNS first, then mihom's resolver;
+        /// Addresses of the lookup server: system DNS first, then mihomo's resolver;
         /// fake IPs are dropped.
         public static Task<List<IPAddress>> ServerAddressesAsync(MihomoController engine, CancellationToken ct)
         {
@@ -551,22 +551,22 @@ namespace MihomoLauncher.Services
                     int sep = raw.IndexOf("\r\n\r\n", StringComparison.Ordinal);
                     if (sep < 0) throw new IOException("bad answer");
                     // sep >= 0 proves the text holds "\r\n", so this IndexOf cannot return -1.
-                    string cat = raw.Substring(0, raw.IndexOf("\r\n", StringComparison.Ordinal));
+                    string statusLine = raw.Substring(0, raw.IndexOf("\r\n", StringComparison.Ordinal));
                     // Codes are matched as substrings of the status line, for example "HTTP/1.1
                     // 302 Found". A redirect with no Location, or to a non-https target, falls
                     // through to the 200 check and is thrown as an IOException carrying the status
                     // line.
-                    if (cat.IndexOf(" 301", StringComparison.Ordinal) > 0 || cat.IndexOf(" 302", StringComparison.Ordinal) > 0
-                        || cat.IndexOf(" 307", StringComparison.Ordinal) > 0 || cat.IndexOf(" 308", StringComparison.Ordinal) > 0)
+                    if (statusLine.IndexOf(" 301", StringComparison.Ordinal) > 0 || statusLine.IndexOf(" 302", StringComparison.Ordinal) > 0
+                        || statusLine.IndexOf(" 307", StringComparison.Ordinal) > 0 || statusLine.IndexOf(" 308", StringComparison.Ordinal) > 0)
                     {
                         string loc = raw.Substring(0, sep).Split(new[] { "\r\n" }, StringSplitOptions.None)
                             .FirstOrDefault(h => h.StartsWith("Location:", StringComparison.OrdinalIgnoreCase));
                         Uri target;
                         if (loc != null && Uri.TryCreate(new Uri("https://" + host + path), loc.Substring(9).Trim(), out target)
                             && target.Scheme == Uri.UriSchemeHttps)
-                            throw new MovedException(cat.Trim(), target);
+                            throw new MovedException(statusLine.Trim(), target);
                     }
-                    if (cat.IndexOf(" 200", StringComparison.Ordinal) < 0) throw new IOException(cat.Trim());
+                    if (statusLine.IndexOf(" 200", StringComparison.Ordinal) < 0) throw new IOException(statusLine.Trim());
                     // Only the body after the blank line is returned. HTTP/1.0 is requested, so
                     // the body is read to the end of the stream rather than by chunk.
                     return raw.Substring(sep + 4);
